@@ -132,15 +132,15 @@ namespace JalraVo
             SettingsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(245, 176, 65));
             SettingsStatusText.Text = "Выполняется диагностика узлов Vortex (API, Игровой сервер, CDN)...";
 
-            string host = "203.0.113.10";
-            int apiPort = 5348;
+            string host = LauncherConfig.ApiHost;
+            int apiPort = LauncherConfig.ApiPort;
             int xmppPort = 5222;
-            string cdnUrl = "http://203.0.113.10/client/".TrimEnd('/') + "/manifest.json";
+            string cdnUrl = LauncherConfig.GameBaseUrl.TrimEnd('/') + "/manifest.json";
 
             var diagRes = await Task.Run(async () =>
             {
-                var apiRes = await TestPort(host, apiPort);
-                var xmppRes = await TestPort(host, xmppPort);
+                var apiRes = await ProbeServerAsync(host, apiPort);
+                var xmppRes = await ProbeServerAsync(host, xmppPort);
 
                 var swCdn = Stopwatch.StartNew();
                 bool cdnOk = false;

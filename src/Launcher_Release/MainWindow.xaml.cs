@@ -187,7 +187,7 @@ public partial class MainWindow : Window
         _isAdminActionBusy = true;
         try
         {
-            var response = await _api.AdminUpdateCurrencyAsync(_token, _hwid, _selectedAdminPlayer.AccountId, currency, amount, mode);
+            var response = await _api.AdminUpdateCurrencyAsync(_token, _hwid, _selectedAdminPlayer.AccountId, currency, mode, amount);
             if (!response.IsSuccess) throw new InvalidOperationException(response.Message ?? "Ошибка операции");
             await TrackAdminCommandAsync(response, $"Игроку {verb}. Действие записано в журнал.");
             await RefreshAdminPlayerSelectionAsync(_selectedAdminPlayer.AccountId);
@@ -195,10 +195,10 @@ public partial class MainWindow : Window
         catch (Exception ex) { AdminStatusText.Text = ex.Message; }
         finally { _isAdminActionBusy = false; }
     }
-    private async void AdminAddCurrency_Click(object sender, RoutedEventArgs e) => await AdminUpdateCurrencyAsync("add");
-    private async void AdminSetCurrency_Click(object sender, RoutedEventArgs e) => await AdminUpdateCurrencyAsync("set");
+    private async void AdminAddCurrency_Click(object sender, RoutedEventArgs e) => await ApplyAdminCurrencyAsync("add");
+    private async void AdminSetCurrency_Click(object sender, RoutedEventArgs e) => await ApplyAdminCurrencyAsync("set");
 
-    private async void AdminBan_Click(object sender, RoutedEventArgs e)
+    private async void AdminBanHours_Click(object sender, RoutedEventArgs e)
     {
         if (_token == null || _selectedAdminPlayer == null) { AdminStatusText.Text = "Сначала выберите игрока"; return; }
         if (!int.TryParse(AdminHoursBox.Text.Trim(), out var hours) || hours < 0 || hours > 87600)
@@ -211,7 +211,7 @@ public partial class MainWindow : Window
         _isAdminActionBusy = true;
         try
         {
-            var response = await _api.AdminBanAsync(_token, _hwid, _selectedAdminPlayer.AccountId, AdminReasonBox.Text.Trim(), hours);
+            var response = await _api.AdminSetBanAsync(_token, _hwid, _selectedAdminPlayer.AccountId, hours * 3600L, AdminReasonBox.Text.Trim());
             if (!response.IsSuccess) throw new InvalidOperationException(response.Message ?? "Ошибка модерации");
             await TrackAdminCommandAsync(response, $"Бан игрока {_selectedAdminPlayer.Login} записан в журнал");
         }
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
         _isAdminActionBusy = true;
         try
         {
-            var response = await _api.AdminGiveItemAsync(_token, _hwid, _selectedAdminPlayer.AccountId, item, levelTag, days, permanent, stackable);
+            var response = await _api.AdminGiveItemAsync(_token, _hwid, _selectedAdminPlayer.AccountId, item, permanent ? 0 : days * 86400, stackable ? 1 : 0);
             if (!response.IsSuccess) throw new InvalidOperationException(response.Message ?? "Ошибка выдачи предмета");
             await TrackAdminCommandAsync(response, extending ? "Доступ продлён всему инвентарю" : "Предмет выдан");
             await RefreshAdminPlayerSelectionAsync(_selectedAdminPlayer.AccountId, item);

@@ -69,7 +69,7 @@ public sealed class DiscordRpcService : IDisposable
                         timestamps = new { start = _sessionStartUnix },
                         assets = new
                         {
-                            large_image = "http://203.0.113.10/assets/vortex-logo.png",
+                            large_image = LauncherConfig.HttpBaseUrl + "assets/vortex-logo.png",
                             large_text = "Warface Vortex"
                         },
                         buttons = new object[]

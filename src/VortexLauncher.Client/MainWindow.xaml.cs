@@ -78,14 +78,7 @@ public partial class MainWindow : Window
         PlayButton.Content = "ЗАГРУЗКА...";
         DownloadPanel.Visibility = Visibility.Visible;
         DownloadStatusText.Foreground = new SolidColorBrush(Color.FromRgb(169, 161, 163));
-        var progress = new Progress<DownloadProgress>(value =>
-        {
-            DownloadProgressBar.Value = value.Percentage;
-            DownloadStatusText.Text = value.CurrentFile;
-            DownloadSpeedText.Text = _gameInstaller.IsPaused
-                ? $"ПАУЗА · {value.Percentage:0.0}%"
-                : $"{FormatBytes(value.BytesPerSecond)}/с  {value.Percentage:0.0}%";
-        });
+        var progress = new Progress<DownloadProgress>(ApplyDownloadProgress);
 
         try
         {
@@ -134,7 +127,7 @@ public partial class MainWindow : Window
             _gameManifest = await _gameInstaller.GetManifestAsync(cancellationToken);
             var status = new Progress<GameVerificationProgress>(value => ShowGameVerificationProgress(value));
             var manifestForCheck = _gameManifest;
-            _pendingGameFiles = await Task.Run(() => _gameInstaller.GetPendingFilesAsync(manifestForCheck, status, cancellationToken), cancellationToken);
+            _pendingGameFiles = await Task.Run(() => _gameInstaller.FindFilesToDownloadAsync(manifestForCheck, status, cancellationToken), cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
             _gameReady = _pendingGameFiles.Count == 0;

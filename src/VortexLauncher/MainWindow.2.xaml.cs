@@ -12,9 +12,7 @@ using System.Windows.Media.Animation;
 using Microsoft.Win32;
 using JalraVo.Models;
 using JalraVo.Services;
-using JalraVo.Controls;
 using System.Linq;
-using JalraVo.Security;
 
 namespace JalraVo;
 
@@ -106,7 +104,7 @@ public partial class MainWindow : Window
 
     private async void GameVerificationRefresh_Click(object sender, RoutedEventArgs e)
     {
-        var manifestForCheck = _manifest;
+        var manifestForCheck = _gameManifest;
         if (manifestForCheck == null)
         {
             GameVerificationSummaryText.Text = "Манифест не загружен";
@@ -136,7 +134,7 @@ public partial class MainWindow : Window
                 DownloadSpeedText.Text = Path.GetFileName(p.CurrentFilePath);
             });
             var missingFiles = await Task.Run(() => _gameInstaller.FindFilesToDownloadAsync(manifestForCheck, status, cancellationToken));
-            if (ReferenceEquals(_manifest, manifestForCheck))
+            if (ReferenceEquals(_gameManifest, manifestForCheck))
             {
                 stateSaved = SaveGameVerificationState(fingerprint, missingFiles.Count == 0);
                 var lastResult = _lastGameVerificationResult;
@@ -159,7 +157,7 @@ public partial class MainWindow : Window
         {
             _gameVerificationRefreshInFlight = false;
 
-            if (ReferenceEquals(_manifest, manifestForCheck))
+            if (ReferenceEquals(_gameManifest, manifestForCheck))
             {
                 if (!stateSaved)
                     _gameVerificationBytesByUtc = 0;
@@ -248,7 +246,7 @@ public partial class MainWindow : Window
             if (!await ConfirmAdminActionAsync($"Выдать {itemName} игроку {_selectedAdminPlayer.Login}\nСрок: {(durationSeconds == 0 ? "навсегда" : mode)}"))
                 return;
 
-            var response = await _api.AdminGiveItemAsync(_token, _hwid, _selectedAdminPlayer.AccountId, itemName, durationSeconds);
+            var response = await _api.AdminGiveItemAsync(_token, _hwid, _selectedAdminPlayer.AccountId, itemName, durationSeconds, 0);
             if (!response.IsSuccess) throw new InvalidOperationException(response.Message ?? "Ошибка выдачи предмета");
             AdminStatusText.Text = response.Message ?? "Предмет выдан";
         }
@@ -290,27 +288,5 @@ public partial class MainWindow : Window
         {
             _isAdminActionBusy = false;
         }
-    }
-    
-
-    private async Task<bool> ConfirmAdminActionAsync(string message)
-    {
-        var dialog = new ConfirmationDialog("" + message + "\n\nПодтвердить действие?")
-        {
-            Anchor = this
-        };
-        return await dialog.WaitForResultAsync();
-    }
-
-    private void SupportImage_Click(object sender, MouseButtonEventArgs e)
-    {
-        if (sender is Image img && long.TryParse(img.Tag?.ToString(), out var vid))
-            OpenPlayerDetail(img, vid);
-    }
-
-    private void MatchHistoryItem_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is Button btn && long.TryParse(btn.Tag?.ToString(), out var vid))
-            OpenPlayerDetail(btn, vid);
     }
 }

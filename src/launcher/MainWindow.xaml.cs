@@ -504,7 +504,7 @@ public partial class MainWindow
                     using var tcp = new System.Net.Sockets.TcpClient();
                     
                     using var cts = new CancellationTokenSource(2500);
-                    await tcp.ConnectAsync("203.0.113.10", 5348, cts.Token);
+                    await tcp.ConnectAsync(LauncherConfig.ApiHost, LauncherConfig.ApiPort, cts.Token);
                     
                     sw.Stop();
                     
@@ -515,7 +515,7 @@ public partial class MainWindow
                         var statsResult = await _api.GetServerStatsAsync(_hwid);
                         string region = (!string.IsNullOrWhiteSpace(statsResult.Data?.Region) && statsResult.Data.Region != "LOCAL") 
                             ? statsResult.Data.Region 
-                            : await ResolveHostRegionAsync("203.0.113.10");
+                            : await ResolveHostRegionAsync(LauncherConfig.ApiHost);
                             
                         return (true, ping, region, statsResult.Data);
                     }

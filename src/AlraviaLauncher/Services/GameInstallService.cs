@@ -13,7 +13,7 @@ public sealed class GameInstallService
 {
     private readonly HttpClient _http = new(HttpHandler, disposeHandler: false)
     {
-        BaseAddress = new Uri("http://203.0.113.10/client/"),
+        BaseAddress = new Uri(LauncherConfig.GameBaseUrl),
         Timeout = TimeSpan.FromMinutes(30)
     };
 

@@ -25,6 +25,12 @@ namespace JalraVo.Models
         public List<ReferralTierItem> Tiers { get; init; } = new();
     }
 
+    public sealed class ReferralFriendItem
+    {
+        [JsonPropertyName("login")] public string Login { get; init; } = "";
+        [JsonPropertyName("date")] public string? Date { get; init; }
+    }
+
     public sealed class ReferralTierItem
     {
         [JsonPropertyName("tier")] public int Tier { get; init; }
@@ -450,4 +456,22 @@ namespace JalraVo.Models
         [JsonPropertyName("entryPoint")] public string EntryPoint { get; init; } = "Bin64Release/Game.exe";
         [JsonPropertyName("files")] public List<GameManifestFile> Files { get; init; } = new();
     }
+
+    public sealed class GameManifestFile
+    {
+        [JsonPropertyName("path")] public string Path { get; init; } = "";
+        [JsonPropertyName("size")] public long Size { get; init; }
+        [JsonPropertyName("sha256")] public string Sha256 { get; init; } = "";
+    }
+
+    // ==========================================================
+    // МОДЕЛИ ОБНОВЛЕНИЯ ЛАУНЧЕРА
+    // ==========================================================
+    public sealed class LauncherUpdateManifest
+    {
+        [JsonPropertyName("version")] public string Version { get; init; } = "0";
+        [JsonPropertyName("files")] public List<GameManifestFile> Files { get; init; } = new();
+    }
+
+    public sealed record LauncherUpdateProgress(string FileName, double Percentage);
 }

@@ -131,6 +131,18 @@ public sealed class WalletData
     public List<WalletTransactionItem> Transactions { get; init; } = new();
 }
 
+public sealed class WalletTransactionItem
+{
+    [JsonPropertyName("amount")]
+    public long Amount { get; init; }
+
+    [JsonPropertyName("description")]
+    public string Description { get; init; } = "";
+
+    [JsonPropertyName("created_at")]
+    public DateTime? CreatedAt { get; init; }
+}
+
 public sealed class PaymentSettingsInfo
 {
     [JsonPropertyName("yookassa_enabled")]
@@ -174,6 +186,12 @@ public sealed class PaymentCreateData
 
     [JsonPropertyName("confirmation_url")]
     public string ConfirmationUrl { get; init; } = "";
+}
+
+public sealed class PaymentCheckData
+{
+    [JsonPropertyName("status")]
+    public string Status { get; init; } = "";
 }
 
 public sealed class PinActivateData
@@ -262,6 +280,18 @@ public sealed class AdminPinModel
 
     public string DisplayText =>
         $"{Code}  ({CurrentActivations}/{MaxActivations})  ·  {SummaryText}";
+}
+
+public sealed class AdminPinRawItem
+{
+    [JsonPropertyName("name")]
+    public string Name { get; init; } = "";
+
+    [JsonPropertyName("days")]
+    public int Days { get; init; }
+
+    [JsonPropertyName("count")]
+    public int Count { get; init; }
 }
 
 public sealed class NewsData

@@ -17,7 +17,7 @@ public sealed class LauncherUpdateService
 {
     private readonly HttpClient _http = new()
     {
-        BaseAddress = new Uri("http://203.0.113.10/gamelauncher/"),
+        BaseAddress = new Uri(LauncherConfig.LauncherUpdateBaseUrl),
         Timeout = TimeSpan.FromMinutes(15)
     };
 

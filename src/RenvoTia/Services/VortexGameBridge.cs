@@ -467,7 +467,7 @@ internal sealed class VortexGameBridge : IDisposable
     {
         // Параллельные запросы profile/shop/wallet/referrals.
         var profileTask = _api.GetProfileAsync(token, hwid, ct);
-        var shopTask = _api.GetShopCatalogAsync(token, hwid, ct: ct);
+        var shopTask = _api.GetShopCatalogAsync(token, hwid, "", "", ct);
         var walletTask = _api.GetWalletAsync(token, hwid, ct);
         var referralsTask = _api.GetReferralsAsync(token, hwid, ct);
 

@@ -2,9 +2,11 @@ namespace JalraVo.Services;
 
 public sealed class LauncherConfig
 {
-    public const string ApiHost = "203.0.113.10";
+    // VORTEX_HOST и VORTEX_HTTP_BASE направляют лаунчер на другой сервер (например, на стенд на этой машине).
+    public static readonly string ApiHost = Environment.GetEnvironmentVariable("VORTEX_HOST") ?? "203.0.113.10";
     public const int ApiPort = 5348;
-    public const string GameBaseUrl = "http://203.0.113.10/client/";
-    public const string LauncherUpdateBaseUrl = "http://203.0.113.10/gamelauncher/";
+    public static readonly string HttpBaseUrl = (Environment.GetEnvironmentVariable("VORTEX_HTTP_BASE") ?? "http://" + ApiHost).TrimEnd('/') + "/";
+    public static readonly string GameBaseUrl = HttpBaseUrl + "client/";
+    public static readonly string LauncherUpdateBaseUrl = HttpBaseUrl + "gamelauncher/";
     public const string GameExecutable = "Bin64Release/Game.exe";
 }
