@@ -127,13 +127,8 @@ public partial class MainWindow : Window
 
         try
         {
-            var status = new Progress<GameVerificationProgress>(p =>
-            {
-                DownloadProgressBar.Value = p.Percentage;
-                DownloadStatusText.Text = $"Проверка файлов: {p.CurrentFileIndex}/{p.TotalFiles} · {p.Percentage:0.0}% ({FormatBytes(p.VerifiedBytes)} / {FormatBytes(p.TotalBytes)})";
-                DownloadSpeedText.Text = Path.GetFileName(p.CurrentFilePath);
-            });
-            var missingFiles = await Task.Run(() => _gameInstaller.FindFilesToDownloadAsync(manifestForCheck, status, cancellationToken));
+            var status = new Progress<GameVerificationProgress>(ShowGameVerificationProgress);
+            var missingFiles = _pendingGameFiles = await Task.Run(() => _gameInstaller.FindFilesToDownloadAsync(manifestForCheck, status, cancellationToken));
             if (ReferenceEquals(_gameManifest, manifestForCheck))
             {
                 stateSaved = SaveGameVerificationState(fingerprint, missingFiles.Count == 0);

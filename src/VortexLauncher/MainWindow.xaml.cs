@@ -291,10 +291,10 @@ public partial class MainWindow : Window
 
             var manifest = await _gameInstaller.GetManifestAsync();
             var localVersion = GetLocalGameVersion();
+            _gameManifest = manifest;
 
             if (!string.Equals(localVersion, manifest.Version, StringComparison.OrdinalIgnoreCase))
             {
-                _gameManifest = manifest;
                 _pendingGameFiles = await _gameInstaller.FindFilesToDownloadAsync(manifest);
                 if (_pendingGameFiles.Count > 0)
                 {

@@ -108,6 +108,7 @@ public sealed class GameInstallService
         }
 
         bool cacheModified = false;
+        int skipped = 0;
 
         var reportClock = Stopwatch.StartNew();
         long lastReportMs = -1000;
@@ -151,6 +152,7 @@ public sealed class GameInstallService
                 cached.Sha256.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 completedBytes += file.Size;
+                skipped++;
                 Report(index + 1, file.Path);
                 continue;
             }
@@ -196,6 +198,8 @@ public sealed class GameInstallService
             Report(manifest.Files.Count, manifest.Files[^1].Path, true);
         }
 
+        LastSkippedCount = skipped;
+
         // Удаление устаревших файлов клиента
         LastPrunedCount = PruneObsoleteFiles(manifest, ct);
 
@@ -203,6 +207,9 @@ public sealed class GameInstallService
     }
 
     public int LastPrunedCount { get; private set; }
+
+    /// <summary>Файлы, не перечитанные при последней проверке: не менялись с прошлой сверки (кэш хэшей).</summary>
+    public int LastSkippedCount { get; private set; }
 
     public int PruneObsoleteFiles(GameManifest manifest, CancellationToken ct = default)
     {

@@ -255,9 +255,9 @@ namespace JalraVo
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             AdminRoleBox.IsEnabled = _permissions.Contains("roles.write");
-            AdminShopButton.Visibility = Visibility.Collapsed;
-            AdminPinsButton.Visibility = Visibility.Collapsed;
-            AdminPaymentsButton.Visibility = Visibility.Collapsed;
+            AdminShopButton.Visibility = AdminNavButton.Visibility;
+            AdminPinsButton.Visibility = AdminNavButton.Visibility;
+            AdminPaymentsButton.Visibility = AdminNavButton.Visibility;
             AdminStatusText.Text = AdminNavButton.Visibility == Visibility.Visible ? "Ваша роль: " + role : "";
         }
 
