@@ -34,7 +34,55 @@ public sealed class LauncherUpdateService
         var current = Assembly.GetExecutingAssembly().GetName().Version ?? new Version(0, 0);
         if (!Version.TryParse(manifest.Version, out var latest) || latest <= current)
             return null;
+        if (Version.TryParse(GetSkippedVersion(), out var skipped) && latest <= skipped)
+            return null;
         return manifest;
+    }
+
+    public async Task<string> DownloadAsync(LauncherUpdateManifest manifest, IProgress<LauncherUpdateProgress> progress, CancellationToken ct = default)
+    {
+        var staging = Path.Combine(Path.GetTempPath(), "VortexLauncherUpdate");
+        // Остатки прошлой попытки не должны попасть в установку.
+        if (Directory.Exists(staging))
+            Directory.Delete(staging, true);
+        Directory.CreateDirectory(staging);
+
+        var files = manifest.Files.Select(file => (file, localPath: GetSafePath(staging, file.Path))).ToList();
+        var totalBytes = Math.Max(1L, files.Sum(item => item.file.Size));
+        long completedBytes = 0;
+        var buffer = new byte[81920];
+        foreach (var (file, localPath) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(localPath)!);
+            var tempPath = localPath + ".vortex-download";
+            string actualHash;
+            using (var response = await _http.GetAsync(EncodePath(file.Path), HttpCompletionOption.ResponseHeadersRead, ct))
+            {
+                response.EnsureSuccessStatusCode();
+                await using var input = await response.Content.ReadAsStreamAsync(ct);
+                await using var output = File.Create(tempPath);
+                using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                int read;
+                while ((read = await input.ReadAsync(buffer, ct)) > 0)
+                {
+                    await output.WriteAsync(buffer.AsMemory(0, read), ct);
+                    sha.AppendData(buffer, 0, read);
+                    completedBytes += read;
+                    progress.Report(new LauncherUpdateProgress(file.Path, Math.Min(100d, completedBytes * 100d / totalBytes)));
+                }
+                actualHash = Convert.ToHexString(sha.GetHashAndReset());
+            }
+
+            if (!actualHash.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(tempPath);
+                throw new InvalidDataException($"Контрольная сумма файла обновления {file.Path} не совпала (получено {actualHash}, ожидалось {file.Sha256}).");
+            }
+            File.Move(tempPath, localPath, true);
+        }
+
+        progress.Report(new LauncherUpdateProgress("Загрузка завершена", 100d));
+        return staging;
     }
 
     public static void MarkVersionAsSkipped(string version)
