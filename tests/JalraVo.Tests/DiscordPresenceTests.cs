@@ -1,0 +1,69 @@
+using System.Buffers.Binary;
+using System.IO.Pipes;
+using System.Text.Json;
+using JalraVo.Services;
+using Xunit;
+
+namespace JalraVo.Tests;
+
+public sealed class DiscordPresenceTests
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+
+    [Fact]
+    public async Task PresenceGoesThroughDiscordsPipeAndIsQuietWithoutIt()
+    {
+        _ = StandIn.Server; // the activity's logo URL reads LauncherConfig
+
+        // No Discord running: the attempt ends quietly. Runs before the pipe below exists.
+        using (var alone = new DiscordRpcService("123"))
+            await alone.SetStateAsync("В лаунчере Vortex", "Боец · Ранг 1");
+
+        using var discord = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var service = new DiscordRpcService("123");
+        var connected = discord.WaitForConnectionAsync();
+        service.UpdateProfile("Снайпер", 42);
+        await connected.WaitAsync(Wait);
+
+        var (opcode, handshake) = await ReadFrameAsync(discord).WaitAsync(Wait);
+        Assert.Equal(0, opcode);
+        Assert.Equal("123", handshake.GetProperty("client_id").GetString());
+        await AnswerAsync(discord);
+
+        var activity = (await ReadFrameAsync(discord).WaitAsync(Wait)).Json.GetProperty("args").GetProperty("activity");
+        Assert.Equal("Снайпер · Ранг 42", activity.GetProperty("state").GetString());
+        Assert.Equal("В лаунчере Vortex", activity.GetProperty("details").GetString());
+        await AnswerAsync(discord);
+
+        // The service drops an update while the previous one is still being answered, as in the window: repeat until one lands.
+        var next = ReadFrameAsync(discord);
+        for (var i = 0; i < 20 && !next.IsCompleted; i++)
+        {
+            service.SetInGame(true);
+            await Task.WhenAny(next, Task.Delay(250));
+        }
+        activity = (await next.WaitAsync(Wait)).Json.GetProperty("args").GetProperty("activity");
+        Assert.Equal("В бою · Warface Vortex", activity.GetProperty("details").GetString());
+        Assert.Equal("Снайпер · Ранг 42", activity.GetProperty("state").GetString());
+        await AnswerAsync(discord);
+    }
+
+    private static async Task<(int Opcode, JsonElement Json)> ReadFrameAsync(Stream pipe)
+    {
+        var header = new byte[8];
+        await pipe.ReadExactlyAsync(header);
+        var body = new byte[BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(4))];
+        await pipe.ReadExactlyAsync(body);
+        return (BinaryPrimitives.ReadInt32LittleEndian(header), JsonDocument.Parse(body).RootElement);
+    }
+
+    private static async Task AnswerAsync(Stream pipe)
+    {
+        var body = """{"cmd":"DISPATCH","evt":"READY"}"""u8;
+        var frame = new byte[8 + body.Length];
+        BinaryPrimitives.WriteInt32LittleEndian(frame, 1);
+        BinaryPrimitives.WriteInt32LittleEndian(frame.AsSpan(4), body.Length);
+        body.CopyTo(frame.AsSpan(8));
+        await pipe.WriteAsync(frame);
+    }
+}
