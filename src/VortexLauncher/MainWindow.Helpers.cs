@@ -72,7 +72,7 @@ public partial class MainWindow
 
     private void ShowSettingsError(string message)
     {
-        SettingsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(255, 90, 100));
+        SettingsStatusText.Foreground = ErrorBrush;
         SettingsStatusText.Text = message;
     }
 
@@ -149,7 +149,7 @@ public partial class MainWindow
                 {
                     UpdateDiscordLinkUi(true, profile.DiscordUsername);
                 }
-                SettingsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(66, 216, 120));
+                SettingsStatusText.Foreground = SuccessBrush;
                 SettingsStatusText.Text = (telegram ? "Telegram" : "Discord") + " привязан к аккаунту";
                 SoundService.Instance.PlayReady();
                 return;
