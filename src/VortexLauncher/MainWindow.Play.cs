@@ -50,6 +50,12 @@ public partial class MainWindow
             }
 
             var installDirectory = _gameInstaller.InstallDirectory;
+            // Start создаёт sid сессии, который снимок передаёт игре.
+            _gameBridge.Start(installDirectory, token, _hwid, () => Dispatcher.InvokeAsync(async () =>
+            {
+                await LoadProfileAsync();
+                await LoadWalletAsync();
+            }));
             await _gameBridge.WriteInitialSnapshotAsync(installDirectory, token, _hwid);
             var executable = _gameInstaller.GetGameExecutable(_gameManifest);
             using var game = Process.Start(new ProcessStartInfo(executable, info.StartInfo)
@@ -64,11 +70,6 @@ public partial class MainWindow
                 try { game.PriorityClass = ProcessPriorityClass.High; } catch { }
             }
 
-            _gameBridge.Start(installDirectory, token, _hwid, () => Dispatcher.InvokeAsync(async () =>
-            {
-                await LoadProfileAsync();
-                await LoadWalletAsync();
-            }));
             _guardService.Start(game, token, _hwid);
             _discordRpc.SetInGame(true);
             PlayButton.Content = "В ИГРЕ";
@@ -86,6 +87,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
+            _gameBridge.Stop();
             ShowNotification("Не удалось запустить игру: " + ex.Message, "ЗАПУСК ИГРЫ", "⚠");
         }
         finally
