@@ -132,7 +132,8 @@ public partial class MainWindow
     {
         if (_gameManifest is null || fingerprint != GetGameVerificationFingerprint()) return false;
         var broken = _pendingGameFiles.Count;
-        _lastGameVerificationResult = new GameVerificationResult(_gameManifest.Files.Count - broken, _gameInstaller.LastSkippedCount, broken);
+        var skipped = _gameInstaller.LastSkippedCount;
+        _lastGameVerificationResult = new GameVerificationResult(_gameManifest.Files.Count - broken - skipped, skipped, broken);
         _gameVerificationBytesByUtc = DateTime.UtcNow.Ticks;
         _gameReady = clean;
         return true;

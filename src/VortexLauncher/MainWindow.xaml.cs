@@ -261,7 +261,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (_gameDownloadCancellation is not null)
+            if (_gameDownloadCancellation is not null || _gameVerificationRefreshInFlight)
             {
                 return;
             }
@@ -310,9 +310,9 @@ public partial class MainWindow : Window
                 return;
             }
 
-            _gameReady = true;
-            PlayButton.Content = "▶  ИГРАТЬ";
-            PlayButton.IsEnabled = true;
+            // Версии совпадают, но файлы, которые нашла проверка, ещё ждут загрузки.
+            _gameReady = _pendingGameFiles.Count == 0;
+            UpdateGameVerificationButtons(true);
         }
         catch
         {
