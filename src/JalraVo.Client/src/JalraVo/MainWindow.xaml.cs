@@ -261,13 +261,18 @@ namespace JalraVo
             AdminStatusText.Text = AdminNavButton.Visibility == Visibility.Visible ? "Ваша роль: " + role : "";
         }
 
+        private readonly Dictionary<TextBlock, DispatcherTimer> _currencyCounterTimers = new();
+
         private void AnimateCurrencyCounter(TextBlock target, long targetVal, string suffix = "")
         {
             if (target == null) return;
+            // Новое значение отменяет незаконченную анимацию прежнего: побеждает последнее.
+            if (_currencyCounterTimers.Remove(target, out var running)) running.Stop();
             long startVal = 0;
             long.TryParse(System.Text.RegularExpressions.Regex.Replace(target.Text ?? "0", @"[^\d]", ""), out startVal);
             if (startVal == targetVal) { target.Text = $"{targetVal:N0}{suffix}"; return; }
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+            _currencyCounterTimers[target] = timer;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             timer.Tick += (s, e) => {
                 double progress = Math.Min(1.0, sw.ElapsedMilliseconds / 450.0);
