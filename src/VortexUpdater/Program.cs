@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace JalraVo.Updater;
 
 // Ставит обновление лаунчера: ждёт выхода лаунчера, переносит файлы из папки загрузки в папку лаунчера
-// (заменяемые сохраняет как *.vortex-bak) и запускает лаунчер. При ошибке папка лаунчера остаётся прежней.
+// (заменяемые сохраняет как *.vortex-bak) и запускает лаунчер. При ошибке папка лаунчера остаётся прежней, и лаунчер запускается снова.
 internal static class Program
 {
     private static int Main(string[] args)
@@ -31,6 +31,8 @@ internal static class Program
             // Процесс уже завершился.
         }
 
+        void Launch() => Process.Start(new ProcessStartInfo(Path.Combine(target, launch)) { UseShellExecute = false, WorkingDirectory = target })?.Dispose();
+
         var replaced = new List<string>();
         var added = new List<string>();
         var createdFolders = new List<string>();
@@ -54,7 +56,7 @@ internal static class Program
                 File.Copy(file, destination, true);
             }
 
-            Process.Start(new ProcessStartInfo(Path.Combine(target, launch)) { UseShellExecute = false, WorkingDirectory = target })?.Dispose();
+            Launch();
             return 0;
         }
         catch (Exception ex)
@@ -65,6 +67,8 @@ internal static class Program
                 try { File.Move(path + ".vortex-bak", path, true); } catch { }
             foreach (var folder in createdFolders)
                 try { Directory.Delete(folder, true); } catch { }
+            // Лаунчер уже закрылся: запускаем прежнюю версию снова.
+            try { Launch(); } catch { }
             return Fail($"Обновление не установлено, файлы лаунчера восстановлены: {ex.Message}");
         }
     }

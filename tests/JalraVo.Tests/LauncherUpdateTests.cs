@@ -120,25 +120,35 @@ public sealed class LauncherUpdateTests
             Assert.Equal("new", Read(target, "RenvoTia.dll"));
             Assert.Equal("old", Read(target, "RenvoTia.dll.vortex-bak"));
             Assert.Equal("added", Read(target, "lib/added.dll"));
-            for (var i = 0; i < 50 && !File.Exists(Path.Combine(target, "started.txt")); i++)
-                await Task.Delay(100);
-            Assert.True(File.Exists(Path.Combine(target, "started.txt")), "Лаунчер не запущен.");
+            await AssertStartedAsync(target);
 
-            // An error (the launch file is missing) leaves the target as it was and says why.
-            Write(source, "RenvoTia.dll", "newer");
-            Write(source, "other/extra.dll", "extra");
-            (code, error) = await RunUpdaterAsync(launcher.Id, source, target, "missing.sh");
+            // An error (a file of the update stands where the launcher has a folder) leaves the target as it was,
+            // says why, and starts the launcher again, which has already exited.
+            File.Delete(Path.Combine(target, "started.txt"));
+            var broken = Path.Combine(root, "broken");
+            Write(broken, "RenvoTia.dll", "newer");
+            Write(broken, "other/extra.dll", "extra");
+            Write(broken, "lib", "not a folder");
+            (code, error) = await RunUpdaterAsync(launcher.Id, broken, target, "start.sh");
 
             Assert.Equal(1, code);
             Assert.Contains("восстановлены", error);
             Assert.Equal("new", Read(target, "RenvoTia.dll"));
             Assert.Equal("added", Read(target, "lib/added.dll"));
             Assert.False(Directory.Exists(Path.Combine(target, "other")));
+            await AssertStartedAsync(target);
         }
         finally
         {
             Directory.Delete(root, true);
         }
+    }
+
+    private static async Task AssertStartedAsync(string target)
+    {
+        for (var i = 0; i < 50 && !File.Exists(Path.Combine(target, "started.txt")); i++)
+            await Task.Delay(100);
+        Assert.True(File.Exists(Path.Combine(target, "started.txt")), "Лаунчер не запущен.");
     }
 
     private static async Task<(int Code, string Error)> RunUpdaterAsync(int pid, string source, string target, string launch)
