@@ -112,6 +112,15 @@ public partial class MainWindow
         _shopLoaded = false;
         ApplyAdminAccess("user", []);
         PasswordBox.Clear();
+        _twoFactorMode = false;
+        ResetCodeBox.Clear();
+        ApplyAuthModeUi();
+        SupportMessagesList.ItemsSource = null;
+        _attachedImageBase64 = null;
+        SupportAttachmentImage.Source = null;
+        SupportAttachmentPreview.Visibility = Visibility.Collapsed;
+        _lastSupportMessageCount = _unreadSupportCount = 0;
+        SupportUnreadBadge.Visibility = Visibility.Collapsed;
         HeaderWelcomePanel.Visibility = Visibility.Collapsed;
         LauncherView.Visibility = Visibility.Collapsed;
         AuthView.Visibility = Visibility.Visible;
@@ -123,11 +132,13 @@ public partial class MainWindow
         var cancellation = new CancellationTokenSource(TimeSpan.FromMinutes(15));
         _socialLinkPollCts = cancellation;
         var telegram = provider == "telegram";
+        string? startState = null;
         try
         {
-            while (_token is not null)
+            // Первый опрос сразу: он запоминает состояние, с которого начали (привязка могла уже быть).
+            for (var first = true; _token is not null; first = false)
             {
-                await Task.Delay(TimeSpan.FromSeconds(4), cancellation.Token);
+                if (!first) await Task.Delay(TimeSpan.FromSeconds(4), cancellation.Token);
                 ProfileInfo? profile;
                 try
                 {
@@ -138,7 +149,10 @@ public partial class MainWindow
                     continue;
                 }
 
-                if (profile is null || !(telegram ? profile.TelegramLinked : profile.DiscordLinked)) continue;
+                if (profile is null) continue;
+                var linked = telegram ? profile.TelegramLinked : profile.DiscordLinked;
+                var state = $"{linked}|{(telegram ? profile.TelegramUsername : profile.DiscordUsername)}";
+                if ((startState ??= state) == state || !linked) continue;
 
                 if (telegram)
                 {

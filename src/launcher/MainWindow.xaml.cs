@@ -266,6 +266,8 @@ public partial class MainWindow
             ResetCodePanel.Visibility = Visibility.Collapsed;
         }
 
+        SendResetCodeButton.Visibility = Visibility.Visible; // вход с кодом нового устройства скрывает её
+
         AuthError.Foreground = new SolidColorBrush(Color.FromRgb(0xff, 0x56, 0x60));
         AuthError.Text = "";
     }
