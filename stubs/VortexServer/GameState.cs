@@ -148,6 +148,7 @@ public sealed partial class GameState
         public long Experience, BanUntil, Kills, Deaths, Wins, Losses, PveKills, PlaytimeSeconds;
         public readonly List<Item> Items = [];
         public bool TelegramLinked, DiscordLinked;
+        public string TelegramUsername = "", DiscordUsername = "";
         public int DailyStreak, ReferredBy;
         public DateOnly? LastDaily;
         public readonly List<JsonObject> Transactions = [], Support = [];
@@ -227,6 +228,19 @@ public sealed partial class GameState
             if (!_payments.TryGetValue(paymentId, out var payment)) throw new KeyNotFoundException($"Платёж {paymentId} не найден.");
             payment.Paid = true;
             Console.WriteLine($"[Оплата] платёж {paymentId} отмечен оплаченным");
+        }
+    }
+
+    /// <summary>The bot's side of linking: the user sent the link code to the Telegram or Discord bot as that username.</summary>
+    internal void TakeLinkCode(string provider, string code, string username)
+    {
+        lock (_lock)
+        {
+            var a = _accounts.FirstOrDefault(x => TakeCode(x, provider + "link", code))
+                ?? throw new KeyNotFoundException($"Код привязки {code} не найден или истёк.");
+            if (provider == "telegram") (a.TelegramLinked, a.TelegramUsername) = (true, username);
+            else (a.DiscordLinked, a.DiscordUsername) = (true, username);
+            Console.WriteLine($"[{provider} бот] {a.Login} привязан как {username}");
         }
     }
 

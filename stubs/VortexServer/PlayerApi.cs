@@ -112,6 +112,7 @@ public sealed partial class GameState
         ["registered_at"] = a.RegisteredAt, ["last_seen"] = a.LastSeen, ["experience"] = a.Experience,
         ["game_money"] = a.Money["game_money"], ["cry_money"] = a.Money["cry_money"], ["crown_money"] = a.Money["crown_money"],
         ["item_count"] = a.Items.Count, ["telegram_linked"] = a.TelegramLinked, ["discord_linked"] = a.DiscordLinked,
+        ["telegram_username"] = a.TelegramUsername, ["discord_username"] = a.DiscordUsername,
         ["items"] = Arr(a.Items.Select(i => (JsonNode?)new JsonObject
         {
             ["id"] = i.Id, ["equipped"] = i.Equipped, ["permanent"] = i.ExpiresAt == 0, ["quantity"] = i.Quantity,
@@ -169,7 +170,7 @@ public sealed partial class GameState
     private JsonObject StartGameInfo(JsonObject d, Account a)
     {
         var answer = Ok("Данные для входа в игру готовы.");
-        answer["start_info"] = $"-onlineserver {_host} -onlineport 5222 -uid {a.Id} -login {a.Login} -sessionkey {NewToken()}";
+        answer["start_info"] = $"-onlineserver {_host} -onlineport {StubServer.GamePort} -uid {a.Id} -login {a.Login} -sessionkey {NewToken()}";
         return answer;
     }
 
@@ -350,7 +351,6 @@ public sealed partial class GameState
     private JsonObject LinkStart(Account a, string provider)
     {
         bool telegram = provider == "telegram";
-        if (telegram ? a.TelegramLinked : a.DiscordLinked) return Fail(telegram ? "Telegram уже привязан." : "Discord уже привязан.");
         SendCode(a, provider + "link", telegram ? "код привязки Telegram" : "код привязки Discord");
         return Ok("Код привязки создан.", new JsonObject
         {
@@ -362,8 +362,8 @@ public sealed partial class GameState
     {
         bool telegram = provider == "telegram";
         if (!(telegram ? a.TelegramLinked : a.DiscordLinked)) return Fail(telegram ? "Telegram не привязан." : "Discord не привязан.");
-        if (telegram) a.TelegramLinked = false;
-        else a.DiscordLinked = false;
+        if (telegram) (a.TelegramLinked, a.TelegramUsername) = (false, "");
+        else (a.DiscordLinked, a.DiscordUsername) = (false, "");
         return Ok(telegram ? "Telegram отвязан." : "Discord отвязан.");
     }
 

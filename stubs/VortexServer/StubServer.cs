@@ -14,6 +14,7 @@ public sealed class StubServer : IDisposable
 {
     private readonly TcpListener _api;
     private readonly TcpListener _http;
+    private readonly TcpListener _game;
     private readonly GameState _state;
     private readonly CancellationTokenSource _stop = new();
 
@@ -27,14 +28,18 @@ public sealed class StubServer : IDisposable
 
         _http = new TcpListener(address, httpPort);
         _api = new TcpListener(address, apiPort);
+        // The game server's port (start_info, network diagnostics): a plain stand-in that only accepts connections.
+        _game = new TcpListener(address, GamePort);
         _http.Start();
         try
         {
             _api.Start();
+            _game.Start();
         }
         catch
         {
             _http.Stop();
+            _api.Stop();
             throw;
         }
 
@@ -43,7 +48,10 @@ public sealed class StubServer : IDisposable
         _state = new GameState(host, $"http://{host}:{HttpPort}/", HttpRoot);
         _ = AcceptLoopAsync(_api, ServeApiAsync);
         _ = AcceptLoopAsync(_http, ServeHttpAsync);
+        _ = AcceptLoopAsync(_game, _ => Task.CompletedTask);
     }
+
+    public const int GamePort = 5222;
 
     public int HttpPort { get; }
 
@@ -61,6 +69,9 @@ public sealed class StubServer : IDisposable
     /// <summary>Billing: marks a payment paid, as the payment service would after the user pays.</summary>
     public void MarkPaymentPaid(string paymentId) => _state.MarkPaymentPaid(paymentId);
 
+    /// <summary>The bot: takes a link code ("telegram" or "discord") as if that user sent it, and links the account.</summary>
+    public void TakeLinkCode(string provider, string code, string username) => _state.TakeLinkCode(provider, code, username);
+
     /// <summary>The last code "sent through Telegram" to that account (2FA, reset, link).</summary>
     public string? LastCode(string login) => _state.LastCode(login);
 
@@ -69,6 +80,7 @@ public sealed class StubServer : IDisposable
         _stop.Cancel();
         _api.Stop();
         _http.Stop();
+        _game.Stop();
     }
 
     private async Task AcceptLoopAsync(TcpListener listener, Func<TcpClient, Task> serve)

@@ -408,7 +408,7 @@ public sealed class ServerJobTests
     }
 
     [Fact]
-    public async Task LinkCodes_TelegramAndDiscord()
+    public async Task LinkCodes_TelegramAndDiscord_TakenByTheBotLinkTheAccount()
     {
         var (login, token, hwid, _) = await NewPlayerAsync();
 
@@ -418,8 +418,18 @@ public sealed class ServerJobTests
         var discord = await Api.DiscordLinkStartAsync(token, hwid);
         Assert.True(discord.IsSuccess, discord.Message);
         Assert.Equal(StandIn.Server.LastCode(login), discord.Data!.Code);
-
         Assert.False((await Api.TelegramUnlinkAsync(token, hwid)).IsSuccess);
-        Assert.False((await Api.DiscordUnlinkAsync(token, hwid)).IsSuccess);
+
+        StandIn.Server.TakeLinkCode("telegram", telegram.Data.Code, "tg_" + login);
+        StandIn.Server.TakeLinkCode("discord", discord.Data.Code, "ds_" + login);
+        var profile = (await Api.GetProfileAsync(token, hwid)).Data!;
+        Assert.Equal((true, "tg_" + login, true, "ds_" + login), (profile.TelegramLinked, profile.TelegramUsername, profile.DiscordLinked, profile.DiscordUsername));
+
+        // A linked account may ask for a new code (relink); unlinking then succeeds.
+        Assert.True((await Api.TelegramLinkStartAsync(token, hwid)).IsSuccess);
+        Assert.True((await Api.TelegramUnlinkAsync(token, hwid)).IsSuccess);
+        Assert.True((await Api.DiscordUnlinkAsync(token, hwid)).IsSuccess);
+        profile = (await Api.GetProfileAsync(token, hwid)).Data!;
+        Assert.False(profile.TelegramLinked || profile.DiscordLinked);
     }
 }
