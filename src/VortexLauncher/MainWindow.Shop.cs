@@ -27,15 +27,6 @@ public partial class MainWindow
                 return;
             }
 
-            var balanceText = response.Data.Currency switch
-            {
-                "game_money" => ShopGameMoney,
-                "cry_money" => ShopCryMoney,
-                "crown_money" => ShopCrownMoney,
-                _ => null
-            };
-            if (balanceText is not null) balanceText.Text = response.Data.Balance.ToString("N0");
-
             var enabled = response.Data.Settings?.Enabled ?? true;
             ShopOffersList.ItemsSource = enabled ? response.Data.Offers : null;
             ShopBuyButton.IsEnabled = false;
