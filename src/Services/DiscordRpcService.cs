@@ -52,7 +52,7 @@ public sealed class DiscordRpcService : IDisposable
     public async Task SetStateAsync(string details, string state)
     {
         if (_disposed) return;
-        if (!await _sync.WaitAsync(0).ConfigureAwait(false)) return;
+        await _sync.WaitAsync().ConfigureAwait(false);
         try
         {
             if (!await EnsureConnectedAsync().ConfigureAwait(false)) return;

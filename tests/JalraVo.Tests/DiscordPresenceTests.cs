@@ -35,16 +35,16 @@ public sealed class DiscordPresenceTests
         Assert.Equal("В лаунчере Vortex", activity.GetProperty("details").GetString());
         await AnswerAsync(discord);
 
-        // The service drops an update while the previous one is still being answered, as in the window: repeat until one lands.
-        var next = ReadFrameAsync(discord);
-        for (var i = 0; i < 20 && !next.IsCompleted; i++)
-        {
-            service.SetInGame(true);
-            await Task.WhenAny(next, Task.Delay(250));
-        }
-        activity = (await next.WaitAsync(Wait)).Json.GetProperty("args").GetProperty("activity");
+        // A profile update and the switch to the game arrive together: the second waits for the first, and both land.
+        service.UpdateProfile("Снайпер", 43);
+        service.SetInGame(true);
+        activity = (await ReadFrameAsync(discord).WaitAsync(Wait)).Json.GetProperty("args").GetProperty("activity");
+        Assert.Equal("В лаунчере Vortex", activity.GetProperty("details").GetString());
+        Assert.Equal("Снайпер · Ранг 43", activity.GetProperty("state").GetString());
+        await AnswerAsync(discord);
+        activity = (await ReadFrameAsync(discord).WaitAsync(Wait)).Json.GetProperty("args").GetProperty("activity");
         Assert.Equal("В бою · Warface Vortex", activity.GetProperty("details").GetString());
-        Assert.Equal("Снайпер · Ранг 42", activity.GetProperty("state").GetString());
+        Assert.Equal("Снайпер · Ранг 43", activity.GetProperty("state").GetString());
         await AnswerAsync(discord);
     }
 
