@@ -440,6 +440,7 @@ public sealed class GameInstallService
                         await using var checkStream = System.IO.File.OpenRead(tempPath);
                         var hash = await System.Security.Cryptography.SHA256.HashDataAsync(checkStream, token);
                         var actual = Convert.ToHexString(hash);
+                        await checkStream.DisposeAsync();
                         if (actual.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
                         {
                             if (currentFileReportedBytes == 0) // Если байты этого файла ещё не учтены в прогрессе
@@ -577,6 +578,7 @@ public sealed class GameInstallService
                     await using var stream = System.IO.File.OpenRead(tempPath);
                     var sha256Hash = await System.Security.Cryptography.SHA256.HashDataAsync(stream, token);
                     var actualHash = Convert.ToHexString(sha256Hash);
+                    await stream.DisposeAsync();
                     if (!actualHash.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
                     {
                         Interlocked.Add(ref completedBytes, -currentFileReportedBytes);
@@ -590,7 +592,7 @@ public sealed class GameInstallService
                     lastError = null;
                     return; // Загрузка и проверка выполнены успешно!
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
                     throw;
                 }
