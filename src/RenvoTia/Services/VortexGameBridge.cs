@@ -37,7 +37,7 @@ internal sealed class VortexGameBridge : IDisposable
     private string _installDir = "";
     private string _token = "";
     private string _hwid = "";
-    private string _sessionNonce = "";
+    private string _sessionNonce = Guid.NewGuid().ToString("N")[..10];
 
     public VortexGameBridge(LauncherApiClient api, ArmoryCatalogService armoryCatalog)
     {
@@ -71,8 +71,6 @@ internal sealed class VortexGameBridge : IDisposable
         _token = token;
         _hwid = hwid;
         _onStateChanged = onStateChanged;
-        if (string.IsNullOrEmpty(_sessionNonce))
-            _sessionNonce = Guid.NewGuid().ToString("N")[..10];
 
         lock (_rpcLock)
         {
