@@ -169,7 +169,8 @@ internal sealed class VortexGameBridge : IDisposable
     private async Task WatchLogLoopAsync(string installDir, CancellationToken ct)
     {
         var logPath = Path.Combine(installDir, "Game.log");
-        long offset = 0;
+        // Строки прошлых запусков игры не повторяем: читаем только то, что допишется.
+        long offset = File.Exists(logPath) ? new FileInfo(logPath).Length : 0;
         string carry = "";
         var decoder = Encoding.UTF8.GetDecoder();
 
