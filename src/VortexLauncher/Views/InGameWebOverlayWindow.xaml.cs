@@ -36,8 +36,8 @@ namespace JalraVo
             double screenHeight = SystemParameters.PrimaryScreenHeight;
 
             // Растягиваем мод на 94% ширины и 94% высоты экрана игрока
-            double targetWidth = Math.Min(1820, Math.Max(1360, screenWidth * 0.94));
-            double targetHeight = Math.Min(1020, Math.Max(780, screenHeight * 0.94));
+            double targetWidth = Math.Min(1820, Math.Max(Math.Min(1360, screenWidth), screenWidth * 0.94));
+            double targetHeight = Math.Min(1020, Math.Max(Math.Min(780, screenHeight), screenHeight * 0.94));
 
             ModalCard.Width = targetWidth;
             ModalCard.Height = targetHeight;
