@@ -50,7 +50,7 @@ public partial class MainWindow
             }
 
             var installDirectory = _gameInstaller.InstallDirectory;
-            // Start создаёт sid сессии, который снимок передаёт игре.
+            // Мост запоминает конец Game.log до запуска игры.
             _gameBridge.Start(installDirectory, token, _hwid, () => Dispatcher.InvokeAsync(async () =>
             {
                 await LoadProfileAsync();
