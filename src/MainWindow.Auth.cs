@@ -470,7 +470,7 @@ public partial class MainWindow
 
         // При открытии лаунчера сразу показываем реальное состояние:
         // ИГРАТЬ только когда файлы игры на месте, иначе СКАЧАТЬ.
-        if (File.Exists(Path.Combine(_gameInstaller.InstallDirectory, "Bin64Release/Game.exe")))
+        if (File.Exists(Path.Combine(_gameInstaller.InstallDirectory, LauncherConfig.GameExecutable)))
         {
             PlayButton.Content = "▶  ИГРАТЬ";
             PlayButton.IsEnabled = true;

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
             _gameReady = _pendingGameFiles.Count == 0;
             PlayButton.Content = _gameReady
                 ? "▶  ИГРАТЬ"
-                : File.Exists(Path.Combine(_gameInstaller.InstallDirectory, "Bin64Release/Game.exe")) ? "↻  ОБНОВИТЬ ИГРУ" : "↓  СКАЧАТЬ";
+                : File.Exists(Path.Combine(_gameInstaller.InstallDirectory, LauncherConfig.GameExecutable)) ? "↻  ОБНОВИТЬ ИГРУ" : "↓  СКАЧАТЬ";
             string pruned = _gameInstaller.LastPrunedCount > 0 ? $" · удалено устаревших: {_gameInstaller.LastPrunedCount}" : "";
             DownloadStatusText.Text = _gameReady
                 ? "Клиент актуален · версия " + CleanVersion(_gameManifest.Version) + pruned

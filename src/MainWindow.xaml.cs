@@ -281,7 +281,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var gameExe = Path.Combine(_gameInstaller.InstallDirectory, "Bin64Release/Game.exe");
+            var gameExe = Path.Combine(_gameInstaller.InstallDirectory, LauncherConfig.GameExecutable);
             if (!File.Exists(gameExe))
             {
                 _gameReady = false;
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
         }
         catch
         {
-            if (File.Exists(System.IO.Path.Combine(_gameInstaller.InstallDirectory, "Bin64Release/Game.exe")))
+            if (File.Exists(System.IO.Path.Combine(_gameInstaller.InstallDirectory, LauncherConfig.GameExecutable)))
             {
                 _gameReady = true;
                 PlayButton.Content = "▶  ИГРАТЬ";

@@ -83,7 +83,7 @@ public sealed class GameInstallService
         long completedBytes = 0;
         var buffer = new byte[1024 * 1024];
 
-        // Persistent cache: path -> { Size, LastWriteTime, Sha256 }
+        // Persistent cache: path -> { Size, LastWriteTicks, Sha256 }
         var cachePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "VortexLauncher",
@@ -92,9 +92,9 @@ public sealed class GameInstallService
         Dictionary<string, FileVerificationCacheEntry> hashCache;
         try
         {
-            if (System.IO.File.Exists(cachePath))
+            if (File.Exists(cachePath))
             {
-                var json = System.IO.File.ReadAllText(cachePath);
+                var json = File.ReadAllText(cachePath);
                 hashCache = JsonSerializer.Deserialize<Dictionary<string, FileVerificationCacheEntry>>(json, JsonOptions) ?? new();
             }
             else
@@ -188,7 +188,7 @@ public sealed class GameInstallService
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(cachePath)!);
-                System.IO.File.WriteAllText(cachePath, JsonSerializer.Serialize(hashCache, JsonOptions));
+                File.WriteAllText(cachePath, JsonSerializer.Serialize(hashCache, JsonOptions));
             }
             catch { }
         }
@@ -280,15 +280,15 @@ public sealed class GameInstallService
                         continue;
 
                     var localPath = GetSafeLocalPath(installRoot, normRel);
-                    if (System.IO.File.Exists(localPath) && TryDeleteFile(localPath))
+                    if (File.Exists(localPath) && TryDeleteFile(localPath))
                         pruned++;
                 }
             }
 
             // Сохраняем актуальный отсортированный реестр клиента
-            System.IO.File.WriteAllText(manifestLogPath, JsonSerializer.Serialize(manifestPaths.OrderBy(p => p, StringComparer.OrdinalIgnoreCase)));
+            File.WriteAllText(manifestLogPath, JsonSerializer.Serialize(manifestPaths.OrderBy(p => p, StringComparer.OrdinalIgnoreCase)));
         }
-        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException || ex is System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
         {
             // игнорируем любые сбои реестра
         }
@@ -324,15 +324,15 @@ public sealed class GameInstallService
     {
         try
         {
-            var attrs = System.IO.File.GetAttributes(path);
+            var attrs = File.GetAttributes(path);
             if ((attrs & FileAttributes.ReadOnly) != 0)
             {
-                System.IO.File.SetAttributes(path, attrs & ~FileAttributes.ReadOnly);
+                File.SetAttributes(path, attrs & ~FileAttributes.ReadOnly);
             }
-            System.IO.File.Delete(path);
+            File.Delete(path);
             return true;
         }
-        catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
             // Файл залочен другим процессом, игнорируем
             return false;
@@ -392,16 +392,16 @@ public sealed class GameInstallService
         var totalBytes = files.Sum(file => file.Size);
         long completedBytes = 0;
         var stopwatch = Stopwatch.StartNew();
-        long lastReportTicks = 0;
+        long lastReportMs = 0;
 
         void Report(string currentFile, bool force = false)
         {
-            var currentTicks = stopwatch.ElapsedMilliseconds;
-            if (!force && (currentTicks - Interlocked.Read(ref lastReportTicks)) < 75)
+            var currentMs = stopwatch.ElapsedMilliseconds;
+            if (!force && (currentMs - Interlocked.Read(ref lastReportMs)) < 75)
             {
                 return;
             }
-            Interlocked.Exchange(ref lastReportTicks, currentTicks);
+            Interlocked.Exchange(ref lastReportMs, currentMs);
             var snapshot = Interlocked.Read(ref completedBytes);
             var speed = snapshot / Math.Max(stopwatch.Elapsed.TotalSeconds, 0.1);
             progress.Report(new DownloadProgress(currentFile, snapshot, totalBytes, speed));
@@ -432,13 +432,13 @@ public sealed class GameInstallService
                     token.ThrowIfCancellationRequested();
 
                     // 1. Check Resume State
-                    long resumeOffset = System.IO.File.Exists(tempPath) ? new FileInfo(tempPath).Length : 0;
+                    long resumeOffset = File.Exists(tempPath) ? new FileInfo(tempPath).Length : 0;
 
                     if (resumeOffset == file.Size)
                     {
                         // Проверяем целостность докачанного временного файла
-                        await using var checkStream = System.IO.File.OpenRead(tempPath);
-                        var hash = await System.Security.Cryptography.SHA256.HashDataAsync(checkStream, token);
+                        await using var checkStream = File.OpenRead(tempPath);
+                        var hash = await SHA256.HashDataAsync(checkStream, token);
                         var actual = Convert.ToHexString(hash);
                         await checkStream.DisposeAsync();
                         if (actual.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -456,14 +456,14 @@ public sealed class GameInstallService
                         else
                         {
                             // Файл испорчен, сбрасываем и начинаем с нуля
-                            System.IO.File.Delete(tempPath);
+                            File.Delete(tempPath);
                             resumeOffset = 0;
                         }
                     }
                     else if (resumeOffset > file.Size)
                     {
                         // Файл превышает ожидаемый размер на сервере, очищаем
-                        System.IO.File.Delete(tempPath);
+                        File.Delete(tempPath);
                         resumeOffset = 0;
                     }
 
@@ -477,7 +477,7 @@ public sealed class GameInstallService
                     if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
                     {
                         // Файл на сервере изменился или Range вышел за границы, сбрасываем локальный temp и качаем с нуля
-                        if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath);
+                        if (File.Exists(tempPath)) File.Delete(tempPath);
                         if (!rangeResetDone)
                         {
                             rangeResetDone = true;
@@ -497,7 +497,7 @@ public sealed class GameInstallService
                         var contentRange = response.Content.Headers.ContentRange;
                         if (contentRange == null || contentRange.From != resumeOffset)
                         {
-                            if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath);
+                            if (File.Exists(tempPath)) File.Delete(tempPath);
                             throw new IOException("Сервер вернул несовпадающий Content-Range, выполняем повторную загрузку.");
                         }
                     }
@@ -535,10 +535,9 @@ public sealed class GameInstallService
 
                         // Throttling (Token Bucket 1-second window)
                         var speedLimit = SpeedLimitBytesPerSec;
-                        long delay = 0;
                         if (speedLimit > 0)
                         {
-                            int localDelay = 0;
+                            int delay = 0;
                             lock (_rateLock)
                             {
                                 var now = Environment.TickCount64;
@@ -553,14 +552,13 @@ public sealed class GameInstallService
                                 _rateWindowBytes += read;
                                 if (_rateWindowBytes > speedLimit)
                                 {
-                                    localDelay = (int)Math.Clamp(1000 - currentWindowElapsed, 15, 1000);
+                                    delay = (int)Math.Clamp(1000 - currentWindowElapsed, 15, 1000);
                                 }
                             }
-                            delay = localDelay;
 
                             if (delay > 0)
                             {
-                                await Task.Delay((int)delay, token);
+                                await Task.Delay(delay, token);
                             }
                         }
 
@@ -575,15 +573,15 @@ public sealed class GameInstallService
                     await input.DisposeAsync();
 
                     // 2. Final Integrity Verification
-                    await using var stream = System.IO.File.OpenRead(tempPath);
-                    var sha256Hash = await System.Security.Cryptography.SHA256.HashDataAsync(stream, token);
+                    await using var stream = File.OpenRead(tempPath);
+                    var sha256Hash = await SHA256.HashDataAsync(stream, token);
                     var actualHash = Convert.ToHexString(sha256Hash);
                     await stream.DisposeAsync();
                     if (!actualHash.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
                     {
                         Interlocked.Add(ref completedBytes, -currentFileReportedBytes);
                         currentFileReportedBytes = 0;
-                        System.IO.File.Delete(tempPath); // Удаляем битый temp-файл для скачивания с 0
+                        File.Delete(tempPath); // Удаляем битый temp-файл для скачивания с 0
                         throw new InvalidDataException($"Контрольная сумма файла {file.Path} не совпала (получено {actualHash}, ожидалось {file.Sha256}).");
                     }
 
@@ -628,18 +626,18 @@ public sealed class GameInstallService
             try
             {
                 // Undo readonly overrides if file exists at target
-                if (System.IO.File.Exists(destination))
+                if (File.Exists(destination))
                 {
-                    var attrs = System.IO.File.GetAttributes(destination);
+                    var attrs = File.GetAttributes(destination);
                     if ((attrs & FileAttributes.ReadOnly) != 0)
                     {
-                        System.IO.File.SetAttributes(destination, attrs & ~FileAttributes.ReadOnly);
+                        File.SetAttributes(destination, attrs & ~FileAttributes.ReadOnly);
                     }
                 }
-                System.IO.File.Move(source, destination, overwrite: true);
+                File.Move(source, destination, overwrite: true);
                 break;
             }
-            catch (Exception ex) when ((ex is System.IO.IOException || ex is UnauthorizedAccessException) && retry < 3)
+            catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && retry < 3)
             {
                 // Ждем, пока антивирус или индексация закончат сканирование
                 await Task.Delay(250 * (retry + 1), ct);
@@ -695,7 +693,7 @@ public sealed class GameInstallService
         TryCleanDirectoryContents(Path.Combine(Path.GetTempPath(), "VortexLauncherUpdate"));
 
         // 2. Папка установки: логи, шейдерный кэш, дампы и недокачанные файлы
-        if (System.IO.Directory.Exists(InstallDirectory))
+        if (Directory.Exists(InstallDirectory))
         {
             TryDeleteFile(Path.Combine(InstallDirectory, "Game.log"));
             TryDeleteFile(Path.Combine(InstallDirectory, "server.log"));
@@ -760,7 +758,7 @@ public sealed class GameInstallService
 
         for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
         {
-            if (File.Exists(Path.Combine(directory.FullName, @"Bin64Release/Game.exe"))) return directory.FullName;
+            if (File.Exists(Path.Combine(directory.FullName, LauncherConfig.GameExecutable))) return directory.FullName;
         }
 
         return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vortex", "Game");

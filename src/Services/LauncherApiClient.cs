@@ -224,7 +224,6 @@ public sealed class LauncherApiClient
         string? line = await reader.ReadLineAsync(timeout.Token);
         if (string.IsNullOrWhiteSpace(line)) throw new IOException("Сервер закрыл соединение без ответа.");
         try { client.Client.Shutdown(SocketShutdown.Both); } catch { }
-        T response = JsonSerializer.Deserialize<T>(line, JsonOptions) ?? throw new IOException("Сервер вернул некорректный ответ.");
-        return response;
+        return JsonSerializer.Deserialize<T>(line, JsonOptions) ?? throw new IOException("Сервер вернул некорректный ответ.");
     }
 }

@@ -68,7 +68,7 @@ public static class SessionStore
 
     private static void WriteCredential(string targetName, string secret)
     {
-        var bytes = System.Text.Encoding.UTF8.GetBytes(secret);
+        var bytes = Encoding.UTF8.GetBytes(secret);
         var cred = new NativeCredential
         {
             Type = CredTypeGeneric,
@@ -113,7 +113,7 @@ public static class SessionStore
 
             var buffer = new byte[cred.CredentialBlobSize];
             Marshal.Copy(cred.CredentialBlob, buffer, 0, buffer.Length);
-            return System.Text.Encoding.UTF8.GetString(buffer);
+            return Encoding.UTF8.GetString(buffer);
         }
         finally
         {

@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using JalraVo.Services;
 using VortexServer;
 
 namespace JalraVo.Tests;
@@ -22,7 +23,7 @@ internal static class StandIn
             string host = "127.0.0." + last;
             try
             {
-                var server = StubServer.Start(host, 5348, 0, root);
+                var server = StubServer.Start(host, LauncherConfig.ApiPort, 0, root);
                 Environment.SetEnvironmentVariable("VORTEX_HOST", host);
                 Environment.SetEnvironmentVariable("VORTEX_HTTP_BASE", $"http://{host}:{server.HttpPort}");
                 AppDomain.CurrentDomain.ProcessExit += (_, _) =>
