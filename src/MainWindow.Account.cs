@@ -58,7 +58,7 @@ namespace JalraVo
             string confirmPass = ConfirmNewPasswordBox.Password;
 
             ChangePasswordStatusText.Visibility = Visibility.Visible;
-            ChangePasswordStatusText.Foreground = new SolidColorBrush(Color.FromRgb(255, 90, 100));
+            ChangePasswordStatusText.Foreground = ErrorBrush;
 
             if (string.IsNullOrWhiteSpace(oldPass) || string.IsNullOrWhiteSpace(newPass))
             {
@@ -160,32 +160,28 @@ namespace JalraVo
                     swCdn.Stop();
                     cdnMsg = cdnEx.Message;
                 }
-                var cdnRes = (cdnOk, cdnMs, cdnMsg);
-
                 var report = new List<string>
                 {
-                    (apiRes.Item1 ? "✅" : "❌") + " Сервер авторизации API: " + (apiRes.Item1 ? $"{apiRes.Item2} мс" : apiRes.Item3),
-                    (xmppRes.Item1 ? "✅" : "❌") + " Игровой Мастер-сервер: " + (xmppRes.Item1 ? $"{xmppRes.Item2} мс" : xmppRes.Item3),
-                    (cdnRes.Item1 ? "✅" : "❌") + " Файловый сервер CDN: " + (cdnRes.Item1 ? $"{cdnRes.Item2} мс ({cdnRes.Item3})" : cdnRes.Item3)
+                    (apiRes.Success ? "✅" : "❌") + " Сервер авторизации API: " + (apiRes.Success ? $"{apiRes.LatencyMs} мс" : apiRes.Message),
+                    (xmppRes.Success ? "✅" : "❌") + " Игровой Мастер-сервер: " + (xmppRes.Success ? $"{xmppRes.LatencyMs} мс" : xmppRes.Message),
+                    (cdnOk ? "✅" : "❌") + " Файловый сервер CDN: " + (cdnOk ? $"{cdnMs} мс ({cdnMsg})" : cdnMsg)
                 };
 
-                bool overall = apiRes.Item1 && xmppRes.Item1 && cdnRes.Item1;
+                bool overall = apiRes.Success && xmppRes.Success && cdnOk;
                 report.Add("");
                 report.Add(overall 
                     ? "Вердикт: Все сетевые узлы Vortex работают идеально!" 
                     : "Вердикт: Обнаружены ограничения соединения. Проверьте антивирус/брандмауэр или VPN.");
 
-                return (overall, string.Join("\n", report));
+                return (overall, summary: string.Join("\n", report));
             });
 
-            SettingsStatusText.Foreground = new SolidColorBrush(diagRes.overall 
-                ? Color.FromRgb(66, 216, 120) 
-                : Color.FromRgb(255, 90, 100));
+            SettingsStatusText.Foreground = diagRes.overall ? SuccessBrush : ErrorBrush;
             SettingsStatusText.Text = diagRes.overall 
                 ? "Диагностика сети: все узлы доступны ✓" 
                 : "Диагностика сети: обнаружены проблемы с подключением";
 
-            ShowNotification(diagRes.Item2, "ДИАГНОСТИКА СЕТИ VORTEX", diagRes.overall ? "🌐" : "⚠");
+            ShowNotification(diagRes.summary, "ДИАГНОСТИКА СЕТИ VORTEX", diagRes.overall ? "🌐" : "⚠");
         }
     }
 }

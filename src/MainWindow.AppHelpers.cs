@@ -122,13 +122,12 @@ public partial class MainWindow : Window
         _gameVerificationRefreshInFlight = true;
         UpdateGameVerificationRefreshButton(true);
 
-        var cancellationToken = CancellationToken.None;
         bool stateSaved = false;
 
         try
         {
             var status = new Progress<GameVerificationProgress>(ShowGameVerificationProgress);
-            var missingFiles = _pendingGameFiles = await Task.Run(() => _gameInstaller.FindFilesToDownloadAsync(manifestForCheck, status, cancellationToken));
+            var missingFiles = _pendingGameFiles = await Task.Run(() => _gameInstaller.FindFilesToDownloadAsync(manifestForCheck, status, CancellationToken.None));
             if (ReferenceEquals(_gameManifest, manifestForCheck))
             {
                 stateSaved = SaveGameVerificationState(fingerprint, missingFiles.Count == 0);
@@ -155,7 +154,7 @@ public partial class MainWindow : Window
             if (ReferenceEquals(_gameManifest, manifestForCheck))
             {
                 if (!stateSaved)
-                    _gameVerificationBytesByUtc = 0;
+                    _lastGameVerificationUtcTicks = 0;
                 DownloadProgressBar.Value = 0;
                 DownloadSpeedText.Text = "";
                 UpdateGameVerificationButtons(true);
@@ -175,17 +174,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (sender is not Button button || button.Tag?.ToString() is not { } durationText || !long.TryParse(durationText, out var bannedUntil))
+        if (sender is not Button button || button.Tag?.ToString() is not { } durationText || !long.TryParse(durationText, out var banSeconds))
         {
             AdminStatusText.Text = "Некорректный срок блокировки";
             return;
         }
 
-        var durationLabel = bannedUntil switch
+        var durationLabel = banSeconds switch
         {
             -1 => "заблокировать навсегда",
             0 => "снять блокировку",
-            _ => $"заблокировать на {TimeSpan.FromSeconds(bannedUntil).TotalDays:0} дней"
+            _ => $"заблокировать на {TimeSpan.FromSeconds(banSeconds).TotalDays:0} дней"
         };
 
         _isAdminActionBusy = true;
@@ -197,7 +196,7 @@ public partial class MainWindow : Window
             var targetAccountId = _selectedAdminPlayer.AccountId;
             var targetLogin = _selectedAdminPlayer.Login;
 
-            var response = await _api.AdminSetBanAsync(_token, _hwid, targetAccountId, bannedUntil, AdminBanReasonBox.Text);
+            var response = await _api.AdminSetBanAsync(_token, _hwid, targetAccountId, banSeconds, AdminBanReasonBox.Text);
             if (!response.IsSuccess) throw new InvalidOperationException(response.Message ?? "Ошибка блокировки");
             await TrackAdminCommandAsync(response, "Готово");
             await RefreshAdminPlayerSelectionAsync(targetAccountId, targetLogin);

@@ -85,9 +85,9 @@ public partial class MainWindow
                 LauncherUpdateStatusText.Text = $"{value.FileName}  ·  {value.Percentage:0.0}%";
             });
 
-            string request = await _launcherUpdater.DownloadAsync(_launcherUpdate, progress);
+            string stagingDirectory = await _launcherUpdater.DownloadAsync(_launcherUpdate, progress);
             LauncherUpdateStatusText.Text = "Файлы проверены. Перезапуск...";
-            LauncherUpdateService.StartUpdater(request);
+            LauncherUpdateService.StartUpdater(stagingDirectory);
             Environment.Exit(0);
         }
         catch (Exception ex)
@@ -287,7 +287,7 @@ public partial class MainWindow
         try
         {
             ApiResponse res = await _api.PasswordResetRequestAsync(login);
-            AuthError.Foreground = res.IsSuccess ? new SolidColorBrush(Color.FromRgb(0x42, 0xd8, 0x78)) : new SolidColorBrush(Color.FromRgb(0xff, 0x56, 0x60));
+            AuthError.Foreground = res.IsSuccess ? SuccessBrush : new SolidColorBrush(Color.FromRgb(0xff, 0x56, 0x60));
             AuthError.Text = res.Message ?? (res.IsSuccess ? "Код отправлен в Telegram." : "Не удалось отправить код.");
         }
         catch (Exception ex)
@@ -347,7 +347,7 @@ public partial class MainWindow
                 PasswordBox.Clear();
                 RepeatPasswordBox.Clear();
                 ApplyAuthModeUi();
-                AuthError.Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0xd8, 0x78));
+                AuthError.Foreground = SuccessBrush;
                 AuthError.Text = res.Message ?? "Пароль успешно изменён! Войдите с новым паролем.";
             }
             catch (Exception ex)
@@ -502,7 +502,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    var sw = System.Diagnostics.Stopwatch.StartNew();
+                    var sw = Stopwatch.StartNew();
                     using var tcp = new System.Net.Sockets.TcpClient();
                     
                     using var cts = new CancellationTokenSource(2500);
@@ -535,12 +535,12 @@ public partial class MainWindow
             if (isOnline)
             {
                 NetworkStatusText.Text = "●  Серверы Онлайн";
-                NetworkStatusText.Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0xd8, 0x78));
+                NetworkStatusText.Foreground = SuccessBrush;
                 
                 NetworkPingText.Text = $"{pingMs} ms";
                 if (pingMs < 45)
                 {
-                    NetworkPingText.Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0xd8, 0x78));
+                    NetworkPingText.Foreground = SuccessBrush;
                 }
                 else if (pingMs < 100)
                 {
@@ -602,7 +602,7 @@ public partial class MainWindow
         // Резолвленный регион меняется крайне редко (geo-DNS переехал) —
         // кэшируем навсегда до рестарта лаунчера, чтобы фоновые запросы
         // не дёргали ip-api.com (лимит 45/мин).
-        if (!string.IsNullOrWhiteSpace(_cachedRegion)) return _cachedRegion!;
+        if (!string.IsNullOrWhiteSpace(_cachedRegion)) return _cachedRegion;
         try
         {
             string query = string.IsNullOrWhiteSpace(host) || host == "127.0.0.1" || host.Equals("localhost", StringComparison.OrdinalIgnoreCase)

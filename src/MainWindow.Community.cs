@@ -84,7 +84,7 @@ public partial class MainWindow
                     int newAdminMessages = messages.Skip(_lastSupportMessageCount).Count(m => m.IsAdmin);
                     if (newAdminMessages > 0)
                     {
-                        JalraVo.Services.SoundService.Instance.PlayNotification();
+                        SoundService.Instance.PlayNotification();
                         if (SupportPage.Visibility != Visibility.Visible)
                         {
                             _unreadSupportCount += newAdminMessages;
@@ -138,7 +138,7 @@ public partial class MainWindow
             SupportAttachmentImage.Source = bitmap;
             SupportAttachmentFileName.Text = System.IO.Path.GetFileName(filePath);
             SupportAttachmentPreview.Visibility = Visibility.Visible;
-            JalraVo.Services.SoundService.Instance.PlayClick();
+            SoundService.Instance.PlayClick();
         }
         catch (Exception ex)
         {
@@ -172,7 +172,7 @@ public partial class MainWindow
                         SupportAttachmentImage.Source = clipboardImage;
                         SupportAttachmentFileName.Text = $"Снимок_{DateTime.Now:HH-mm-ss}.png";
                         SupportAttachmentPreview.Visibility = Visibility.Visible;
-                        JalraVo.Services.SoundService.Instance.PlayClick();
+                        SoundService.Instance.PlayClick();
                         e.Handled = true;
                     }
                     catch { }
@@ -186,7 +186,7 @@ public partial class MainWindow
         _attachedImageBase64 = null;
         SupportAttachmentImage.Source = null;
         SupportAttachmentPreview.Visibility = Visibility.Collapsed;
-        JalraVo.Services.SoundService.Instance.PlayClick();
+        SoundService.Instance.PlayClick();
     }
 
     private void SupportImage_Click(object sender, MouseButtonEventArgs e)
@@ -233,7 +233,7 @@ public partial class MainWindow
                 _attachedImageBase64 = null;
                 SupportAttachmentImage.Source = null;
                 SupportAttachmentPreview.Visibility = Visibility.Collapsed;
-                JalraVo.Services.SoundService.Instance.PlayClick();
+                SoundService.Instance.PlayClick();
                 await LoadSupportMessagesAsync();
             }
             else
@@ -395,16 +395,16 @@ public partial class MainWindow
             int days = 0; int.TryParse(AdminPinItemDaysBox.Text.Trim(), out days);
             string itemsDesc = AdminPinItemBox.Text.Trim();
 
-            var itemsMList = new List<object>();
+            var pinItems = new List<object>();
             if (!string.IsNullOrWhiteSpace(itemsDesc))
             {
                 var names = itemsDesc.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (var nm in names)
+                foreach (var name in names)
                 {
-                    string sn = nm.Trim();
-                    if (!string.IsNullOrEmpty(sn))
+                    string trimmedName = name.Trim();
+                    if (!string.IsNullOrEmpty(trimmedName))
                     {
-                        itemsMList.Add(new { name = sn, days = Math.Max(0, days), count = 0 });
+                        pinItems.Add(new { name = trimmedName, days = Math.Max(0, days), count = 0 });
                     }
                 }
             }
@@ -423,7 +423,7 @@ public partial class MainWindow
                     crown_money = crown,
                     game_money = game
                 },
-                items = itemsMList
+                items = pinItems
             };
 
             AdminResponse resp;
@@ -623,13 +623,13 @@ public partial class MainWindow
         if (!string.IsNullOrWhiteSpace(code))
         {
             try { Clipboard.SetText(code); } catch { }
-            JalraVo.Services.SoundService.Instance.PlayReady();
+            SoundService.Instance.PlayReady();
             if (sender is Button btn && btn.Tag?.ToString() != "__copying")
             {
                 var prevTag = btn.Tag;
                 var prevContent = btn.Content;
                 btn.Tag = "__copying";
-                btn.Content = new TextBlock { Text = "✔ СКОПИРОВАНО", Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0xD8, 0x78)), FontWeight = FontWeights.Bold, FontSize = 10 };
+                btn.Content = new TextBlock { Text = "✔ СКОПИРОВАНО", Foreground = SuccessBrush, FontWeight = FontWeights.Bold, FontSize = 10 };
                 try { await Task.Delay(2000); } finally { btn.Content = prevContent; btn.Tag = prevTag; }
             }
         }
@@ -641,13 +641,13 @@ public partial class MainWindow
         if (!string.IsNullOrWhiteSpace(link))
         {
             try { Clipboard.SetText(link); } catch { }
-            JalraVo.Services.SoundService.Instance.PlayReady();
+            SoundService.Instance.PlayReady();
             if (sender is Button btn && btn.Tag?.ToString() != "__copying")
             {
                 var prevTag = btn.Tag;
                 var prevContent = btn.Content;
                 btn.Tag = "__copying";
-                btn.Content = new TextBlock { Text = "✔ СКОПИРОВАНО", Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0xD8, 0x78)), FontWeight = FontWeights.Bold, FontSize = 10 };
+                btn.Content = new TextBlock { Text = "✔ СКОПИРОВАНО", Foreground = SuccessBrush, FontWeight = FontWeights.Bold, FontSize = 10 };
                 try { await Task.Delay(2000); } finally { btn.Content = prevContent; btn.Tag = prevTag; }
             }
         }
@@ -663,7 +663,7 @@ public partial class MainWindow
                 var resp = await _api.ClaimReferralTierAsync(_token ?? "", _hwid, tierIndex);
                 if (resp.IsSuccess)
                 {
-                    JalraVo.Services.SoundService.Instance.PlayReady();
+                    SoundService.Instance.PlayReady();
                     ShowNotification(resp.Message ?? "Награда успешно зачислена в ваш инвентарь на сервере!", "РЕФЕРАЛЬНЫЙ БОНУС", "🎁");
                     _ = LoadReferralsAsync();
                     _ = LoadWalletAsync();

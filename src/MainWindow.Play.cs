@@ -13,7 +13,7 @@ public partial class MainWindow
 
     private Process? _gameProcess;
     private bool _gameVerificationRefreshInFlight;
-    private long _gameVerificationBytesByUtc;
+    private long _lastGameVerificationUtcTicks;
     private GameVerificationResult? _lastGameVerificationResult;
 
     private async void Play_Click(object sender, RoutedEventArgs e)
@@ -134,7 +134,7 @@ public partial class MainWindow
         var broken = _pendingGameFiles.Count;
         var skipped = _gameInstaller.LastSkippedCount;
         _lastGameVerificationResult = new GameVerificationResult(_gameManifest.Files.Count - broken - skipped, skipped, broken);
-        _gameVerificationBytesByUtc = DateTime.UtcNow.Ticks;
+        _lastGameVerificationUtcTicks = DateTime.UtcNow.Ticks;
         _gameReady = clean;
         return true;
     }
@@ -143,8 +143,8 @@ public partial class MainWindow
     {
         GameVerificationRefreshButton.IsEnabled = enabled && !_gameVerificationRefreshInFlight && _gameDownloadCancellation is null;
         GameVerificationRefreshButton.Content = _gameVerificationRefreshInFlight ? "ПРОВЕРКА..." : "ПРОВЕРИТЬ ФАЙЛЫ ИГРЫ";
-        GameVerificationRefreshButton.ToolTip = _gameVerificationBytesByUtc > 0
-            ? $"Последняя проверка: {new DateTime(_gameVerificationBytesByUtc, DateTimeKind.Utc).ToLocalTime():dd.MM HH:mm}"
+        GameVerificationRefreshButton.ToolTip = _lastGameVerificationUtcTicks > 0
+            ? $"Последняя проверка: {new DateTime(_lastGameVerificationUtcTicks, DateTimeKind.Utc).ToLocalTime():dd.MM HH:mm}"
             : null;
     }
 

@@ -269,11 +269,11 @@ namespace JalraVo
             // Новое значение отменяет незаконченную анимацию прежнего: побеждает последнее.
             if (_currencyCounterTimers.Remove(target, out var running)) running.Stop();
             long startVal = 0;
-            long.TryParse(System.Text.RegularExpressions.Regex.Replace(target.Text ?? "0", @"[^\d]", ""), out startVal);
+            long.TryParse(Regex.Replace(target.Text ?? "0", @"[^\d]", ""), out startVal);
             if (startVal == targetVal) { target.Text = $"{targetVal:N0}{suffix}"; return; }
-            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
             _currencyCounterTimers[target] = timer;
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
             timer.Tick += (s, e) => {
                 double progress = Math.Min(1.0, sw.ElapsedMilliseconds / 450.0);
                 double ease = 1 - Math.Pow(1 - progress, 3);
@@ -492,7 +492,7 @@ namespace JalraVo
             {
                 var handle = !string.IsNullOrWhiteSpace(username) ? " (@" + username.TrimStart('@') + ")" : "";
                 SettingsTgStatusText.Text = "✅ Привязан" + handle + " — восстановление пароля через Telegram активно";
-                SettingsTgStatusText.Foreground = new SolidColorBrush(Color.FromRgb(66, 216, 120));
+                SettingsTgStatusText.Foreground = SuccessBrush;
                 SettingsTgLinkButtonText.Text = "ПЕРЕПРИВЯЗАТЬ";
                 SettingsTgUnlinkButton.Visibility = Visibility.Visible;
             }
@@ -511,7 +511,7 @@ namespace JalraVo
             {
                 var handle = !string.IsNullOrWhiteSpace(username) ? " (" + username + ")" : "";
                 SettingsDsStatusText.Text = "✅ Привязан" + handle + " — восстановление пароля через Discord активно";
-                SettingsDsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(66, 216, 120));
+                SettingsDsStatusText.Foreground = SuccessBrush;
                 SettingsDsLinkButtonText.Text = "ПЕРЕПРИВЯЗАТЬ";
                 SettingsDsUnlinkButton.Visibility = Visibility.Visible;
             }
@@ -550,7 +550,7 @@ namespace JalraVo
 
                 SettingsDsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(245, 176, 65));
                 SettingsDsStatusText.Text = "Введите на Discord-сервере команду /link с кодом " + response.Data.Code + " (код скопирован в буфер, 15 мин.)";
-                SettingsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(66, 216, 120));
+                SettingsStatusText.Foreground = SuccessBrush;
                 SettingsStatusText.Text = "Код " + response.Data.Code + " скопирован! Введите /link в Discord-сервере Vortex";
 
                 StartSocialLinkPolling("discord");
@@ -579,7 +579,7 @@ namespace JalraVo
                 }
 
                 UpdateDiscordLinkUi(false, "");
-                SettingsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(66, 216, 120));
+                SettingsStatusText.Foreground = SuccessBrush;
                 SettingsStatusText.Text = "Discord отвязан от аккаунта";
             }
             catch (Exception ex)

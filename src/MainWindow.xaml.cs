@@ -48,14 +48,14 @@ public partial class MainWindow : Window
     private bool _resetPasswordMode;
     private bool _twoFactorMode;
     private ShopOffer? _selectedShopItem;
-    private System.Windows.Threading.DispatcherTimer? _supportTimer;
+    private DispatcherTimer? _supportTimer;
     private string? _pendingPaymentId;
     private System.Windows.Threading.DispatcherTimer? _paymentCheckTimer;
-    private System.Windows.Threading.DispatcherTimer _networkTimer;
+    private DispatcherTimer _networkTimer;
     private TrayIconService? _trayIcon;
     private bool _wasServerOffline;
     private string? _cachedRegion;
-    private System.Threading.CancellationTokenSource? _socialLinkPollCts;
+    private CancellationTokenSource? _socialLinkPollCts;
     private bool _shopLoaded;
     private ShopOffer? _selectedAdminOffer;
     private string? _attachedImageBase64;
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             }
         };
 
-        _networkTimer = new System.Windows.Threading.DispatcherTimer
+        _networkTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(8)
         };
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
         }
         catch
         {
-            if (File.Exists(System.IO.Path.Combine(_gameInstaller.InstallDirectory, LauncherConfig.GameExecutable)))
+            if (File.Exists(Path.Combine(_gameInstaller.InstallDirectory, LauncherConfig.GameExecutable)))
             {
                 _gameReady = true;
                 PlayButton.Content = "▶  ИГРАТЬ";
