@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace JalraVo.Models
 {
     // ==========================================================
-    // 1. МОДЕЛИ ДЛЯ БЛОКА "ДРУЗЬЯ" (REFERRALS)
+    // МОДЕЛИ ДЛЯ БЛОКА "ДРУЗЬЯ" (REFERRALS)
     // ==========================================================
     public sealed class ReferralsData
     {
@@ -236,7 +236,7 @@ namespace JalraVo.Models
     }
 
     // ==========================================================
-    // 3. МОДЕЛИ ТОПОВ ИГРОКОВ (LEADERBOARD)
+    // МОДЕЛИ ТОПОВ ИГРОКОВ (LEADERBOARD)
     // ==========================================================
     public sealed class LeaderboardData
     {
@@ -341,41 +341,41 @@ namespace JalraVo.Models
     }
 
     // ==========================================================
-    // 5. МОДЕЛИ ДЛЯ ПЛАНШЕТА КОЛЕСА ФОРТУНЫ
+    // МОДЕЛИ ДЛЯ ПЛАНШЕТА КОЛЕСА ФОРТУНЫ
     // ==========================================================
     public sealed class LuckyWheelData
     {
-        [System.Text.Json.Serialization.JsonPropertyName("can_free_spin")]
+        [JsonPropertyName("can_free_spin")]
         public bool CanFreeSpin { get; init; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("next_free_ms")]
+        [JsonPropertyName("next_free_ms")]
         public long NextFreeMs { get; init; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("next_free_seconds")]
+        [JsonPropertyName("next_free_seconds")]
         public long NextFreeSeconds { get; init; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("spin_cost_crowns")]
+        [JsonPropertyName("spin_cost_crowns")]
         public int SpinCostCrowns { get; init; } = 250;
 
-        [System.Text.Json.Serialization.JsonPropertyName("spin_cost_rub")]
+        [JsonPropertyName("spin_cost_rub")]
         public int SpinCostRub { get; init; } = 25;
 
-        [System.Text.Json.Serialization.JsonPropertyName("cost_crowns")]
+        [JsonPropertyName("cost_crowns")]
         public int CostCrowns { get; init; } = 0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("cost_rub")]
+        [JsonPropertyName("cost_rub")]
         public int CostRub { get; init; } = 0;
 
-        [System.Text.Json.Serialization.JsonPropertyName("rub_balance")]
+        [JsonPropertyName("rub_balance")]
         public decimal RubBalance { get; init; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("crown_money")]
+        [JsonPropertyName("crown_money")]
         public long CrownMoney { get; init; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("prizes")]
+        [JsonPropertyName("prizes")]
         public List<LuckyWheelPrizeItem> Prizes { get; init; } = new();
 
-        [System.Text.Json.Serialization.JsonPropertyName("won_prize")]
+        [JsonPropertyName("won_prize")]
         public LuckyWheelPrizeItem? WonPrize { get; init; }
 
         public int EffectiveCostCrowns => SpinCostCrowns > 0 ? SpinCostCrowns : (CostCrowns > 0 ? CostCrowns : 250);
@@ -385,17 +385,17 @@ namespace JalraVo.Models
 
     public sealed class LuckyWheelPrizeItem
     {
-        [System.Text.Json.Serialization.JsonPropertyName("id")]
-        [System.Text.Json.Serialization.JsonConverter(typeof(FlexibleStringConverter))]
+        [JsonPropertyName("id")]
+        [JsonConverter(typeof(FlexibleStringConverter))]
         public string Id { get; init; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName("title")]
+        [JsonPropertyName("title")]
         public string Title { get; init; } = "";
 
-        [System.Text.Json.Serialization.JsonPropertyName("rarity")]
+        [JsonPropertyName("rarity")]
         public string Rarity { get; init; } = "common";
 
-        [System.Text.Json.Serialization.JsonPropertyName("type")]
+        [JsonPropertyName("type")]
         public string Type { get; init; } = "";
 
         public string RarityBadge => Rarity switch

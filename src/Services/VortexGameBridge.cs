@@ -583,7 +583,7 @@ internal sealed class VortexGameBridge : IDisposable
                 Nick = profile?.Nick ?? "",
                 Rank = profile?.Rank ?? 0,
                 ClanName = profile?.ClanName ?? "",
-                Role = !string.IsNullOrWhiteSpace(profile?.Role) ? profile!.Role! : role ?? "",
+                Role = !string.IsNullOrWhiteSpace(profile?.Role) ? profile!.Role : role ?? "",
                 RubBalance = wallet?.RubBalance ?? 0,
                 CryMoney = profile?.CryMoney ?? 0,
                 CrownMoney = profile?.CrownMoney ?? 0,

@@ -178,9 +178,7 @@ namespace JalraVo
                 Browser.CoreWebView2.Settings.AreDevToolsEnabled = false;
                 Browser.CoreWebView2.Settings.IsZoomControlEnabled = false;
 
-                var jwt = Services.SessionStore.Load();
-
-                var localStorageJwt = jwt;
+                var localStorageJwt = Services.SessionStore.Load();
                 if (!string.IsNullOrWhiteSpace(localStorageJwt))
                 {
                     try
