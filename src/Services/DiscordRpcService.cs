@@ -109,7 +109,8 @@ public sealed class DiscordRpcService : IDisposable
                 var handshake = JsonSerializer.Serialize(new { v = 1, client_id = _clientId });
                 await WriteFrameAsync(0, handshake).ConfigureAwait(false);
                 var response = await TryReadFrameAsync().ConfigureAwait(false);
-                if (response != null)
+                using var reply = response != null ? JsonDocument.Parse(response) : null;
+                if (reply != null && reply.RootElement.TryGetProperty("evt", out var evt) && evt.GetString() == "READY")
                 {
                     _handshakeDone = true;
                     return true;

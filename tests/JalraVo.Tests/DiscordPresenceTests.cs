@@ -6,6 +6,9 @@ using Xunit;
 
 namespace JalraVo.Tests;
 
+// Runs alone: the service waits only 800 ms for Discord's answer, longer than a busy thread pool may take to send it.
+[CollectionDefinition(nameof(DiscordPresenceTests), DisableParallelization = true)]
+[Collection(nameof(DiscordPresenceTests))]
 public sealed class DiscordPresenceTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
@@ -18,6 +21,19 @@ public sealed class DiscordPresenceTests
         // No Discord running: the attempt ends quietly. Runs before the pipe below exists.
         using (var alone = new DiscordRpcService("123"))
             await alone.SetStateAsync("В лаунчере Vortex", "Боец · Ранг 1");
+
+        // Discord refuses the handshake (an unknown client id) with a close frame: no activity is sent, the pipe is dropped.
+        using (var refusing = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+        using (var refused = new DiscordRpcService("0"))
+        {
+            var waiting = refusing.WaitForConnectionAsync();
+            var attempt = refused.SetStateAsync("В лаунчере Vortex", "Снайпер · Ранг 42");
+            await waiting.WaitAsync(Wait);
+            await AnswerAsync(refusing, 2, """{"code":4000,"message":"Invalid Client ID"}""");
+            Assert.Equal(0, (await ReadFrameAsync(refusing).WaitAsync(Wait)).Opcode);
+            Assert.Equal(0, await refusing.ReadAsync(new byte[1]).AsTask().WaitAsync(Wait));
+            await attempt.WaitAsync(Wait);
+        }
 
         using var discord = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         using var service = new DiscordRpcService("123");
@@ -57,11 +73,11 @@ public sealed class DiscordPresenceTests
         return (BinaryPrimitives.ReadInt32LittleEndian(header), JsonDocument.Parse(body).RootElement);
     }
 
-    private static async Task AnswerAsync(Stream pipe)
+    private static async Task AnswerAsync(Stream pipe, int opcode = 1, string json = """{"cmd":"DISPATCH","evt":"READY"}""")
     {
-        var body = """{"cmd":"DISPATCH","evt":"READY"}"""u8;
+        var body = System.Text.Encoding.UTF8.GetBytes(json);
         var frame = new byte[8 + body.Length];
-        BinaryPrimitives.WriteInt32LittleEndian(frame, 1);
+        BinaryPrimitives.WriteInt32LittleEndian(frame, opcode);
         BinaryPrimitives.WriteInt32LittleEndian(frame.AsSpan(4), body.Length);
         body.CopyTo(frame.AsSpan(8));
         await pipe.WriteAsync(frame);
