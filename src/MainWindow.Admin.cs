@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         var levelTag = (WeaponTierBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "10";
         bool extending = ExtendCheck.IsChecked == true;
         if (string.IsNullOrWhiteSpace(item) && !extending) { AdminStatusText.Text = "Выберите предмет из списка"; return; }
-        if (!int.TryParse(DaysBox.Text, out var days) || (!extending && days < 1) || days > 36500) { AdminStatusText.Text = extending ? "Введите дни продления между 1 и 36500" : "Введите срок от 1 до 36500 дней"; return; }
+        if (!int.TryParse(DaysBox.Text, out var days) || days < 1 || days > 36500) { AdminStatusText.Text = extending ? "Введите дни продления между 1 и 36500" : "Введите срок от 1 до 36500 дней"; return; }
         bool permanent = PermanentCheck.IsChecked == true;
         bool stackable = StackableCheck.IsChecked == true;
         if (!await ConfirmAdminActionAsync($"{(extending ? "Продлить" : "Выдать")} {item}{(string.IsNullOrWhiteSpace(item) ? "всему инвентарю" : "")} игроку {_selectedAdminPlayer.Login}?")) return;
@@ -432,7 +432,7 @@ public partial class MainWindow : Window
         if (_isAdminActionBusy) return;
         if (_token == null || _selectedAdminOffer == null) { AdminShopStatusText.Text = "Выберите товар"; return; }
         if (!long.TryParse(AdminShopPriceBox.Text.Trim(), out var price) || !int.TryParse(AdminShopDiscountBox.Text.Trim(), out var discount)) { AdminShopStatusText.Text = "Цена и скидка должны быть числами"; return; }
-        long.TryParse(AdminShopRubPriceBox.Text.Trim(), out var rubPrice);
+        if (!long.TryParse(AdminShopRubPriceBox.Text.Trim(), out var rubPrice)) { AdminShopStatusText.Text = "Цена в рублях должна быть числом"; return; }
         _isAdminActionBusy = true;
         try
         {
