@@ -93,10 +93,12 @@ public partial class MainWindow : Window
         }
         finally
         {
-            _gameInstaller.IsPaused = false;
-            PauseDownloadButton.Visibility = Visibility.Collapsed;
             if (_gameDownloadCancellation == cancellation)
+            {
+                _gameInstaller.IsPaused = false;
+                PauseDownloadButton.Visibility = Visibility.Collapsed;
                 _gameDownloadCancellation = null;
+            }
             cancellation.Dispose();
         }
     }
