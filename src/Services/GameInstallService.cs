@@ -434,7 +434,7 @@ public sealed class GameInstallService
                     // 1. Check Resume State
                     long resumeOffset = File.Exists(tempPath) ? new FileInfo(tempPath).Length : 0;
 
-                    if (resumeOffset == file.Size)
+                    if (resumeOffset == file.Size && File.Exists(tempPath))
                     {
                         // Проверяем целостность докачанного временного файла
                         await using var checkStream = File.OpenRead(tempPath);
