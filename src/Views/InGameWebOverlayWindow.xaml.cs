@@ -12,7 +12,7 @@ namespace JalraVo
     {
         private const string PortalHost = "game-portal.example";
 
-        private readonly string _targetUrl;
+        private string _targetUrl;
         private static InGameWebOverlayWindow? _activeInstance;
 
         private bool _isMaximizedCard;
@@ -66,6 +66,7 @@ namespace JalraVo
         {
             try
             {
+                _targetUrl = url;
                 string cleaned = CleanUrl(url);
                 string? token = Services.SessionStore.Load();
 
@@ -80,7 +81,10 @@ namespace JalraVo
                     Browser.CoreWebView2.Navigate(cleaned);
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Не удалось открыть страницу: " + ex.Message, "Vortex In-Game Web", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         private static bool IsPortalUrl(string url)
@@ -97,10 +101,11 @@ namespace JalraVo
             string cleaned = rawUrl.Trim().Trim('"', '\'');
 
             // Глубокий парсинг вложенности параметра url=... в кастомных схемах протокола
-            int urlParamIndex = cleaned.IndexOf("url=", StringComparison.OrdinalIgnoreCase);
+            int urlParamIndex = cleaned.IndexOf("?url=", StringComparison.OrdinalIgnoreCase);
+            if (urlParamIndex < 0) urlParamIndex = cleaned.IndexOf("&url=", StringComparison.OrdinalIgnoreCase);
             if (urlParamIndex >= 0)
             {
-                string extracted = cleaned.Substring(urlParamIndex + 4);
+                string extracted = cleaned.Substring(urlParamIndex + 5);
                 extracted = Uri.UnescapeDataString(extracted);
                 if (!extracted.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                     !extracted.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
@@ -133,7 +138,10 @@ namespace JalraVo
                 cleaned = cleaned.Substring("open".Length);
             }
 
-            cleaned = Uri.UnescapeDataString(cleaned).TrimStart('/');
+            // Полную ссылку не раскодируем: закодированные значения её параметров должны дойти до страницы как есть.
+            cleaned = cleaned.TrimStart('/');
+            if (!cleaned.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !cleaned.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                cleaned = Uri.UnescapeDataString(cleaned).TrimStart('/');
 
             if (string.IsNullOrWhiteSpace(cleaned) || cleaned.Equals("open", StringComparison.OrdinalIgnoreCase))
             {
