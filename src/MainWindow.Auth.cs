@@ -32,7 +32,8 @@ public partial class MainWindow
                 return;
             }
 
-            if (Process.GetProcessesByName("Game").Any(static p =>
+            Process[] gameProcesses = Process.GetProcessesByName("Game");
+            bool gameRunning = gameProcesses.Any(static p =>
             {
                 try
                 {
@@ -42,7 +43,9 @@ public partial class MainWindow
                 {
                     return false;
                 }
-            }))
+            });
+            foreach (Process process in gameProcesses) process.Dispose();
+            if (gameRunning)
             {
                 return;
             }
@@ -443,7 +446,7 @@ public partial class MainWindow
         SubmitButton.IsEnabled = !busy;
         SwitchModeButton.IsEnabled = !busy;
         ForgotPasswordButton.IsEnabled = !busy;
-        SubmitButton.Content = busy ? "ПОДКЛЮЧЕНИЕ..." : (_resetPasswordMode ? "СБРОСИТЬ ПАРОЛЬ" : (_registerMode ? "СОЗДАТЬ АККАУНТ" : "ВОЙТИ"));
+        SubmitButton.Content = busy ? "ПОДКЛЮЧЕНИЕ..." : (_resetPasswordMode ? "СБРОСИТЬ ПАРОЛЬ" : (_registerMode ? "СОЗДАТЬ АККАУНТ" : (_twoFactorMode ? "ПОДТВЕРДИТЬ ВХОД" : "ВОЙТИ")));
     }
 
     private void SelectSpeedLimitComboItem(int speedLimitMb)

@@ -266,7 +266,8 @@ public partial class MainWindow : Window
                 return;
             }
 
-            if (Process.GetProcessesByName("Game").Any(p =>
+            Process[] gameProcesses = Process.GetProcessesByName("Game");
+            bool gameRunning = gameProcesses.Any(p =>
             {
                 try
                 {
@@ -276,7 +277,9 @@ public partial class MainWindow : Window
                 {
                     return false;
                 }
-            }))
+            });
+            foreach (Process process in gameProcesses) process.Dispose();
+            if (gameRunning)
             {
                 return;
             }
