@@ -622,14 +622,15 @@ public partial class MainWindow
         var code = LauncherRefCodeText.Text;
         if (!string.IsNullOrWhiteSpace(code))
         {
-            try { Clipboard.SetText(code); } catch { }
-            SoundService.Instance.PlayReady();
+            bool copied = true;
+            try { Clipboard.SetText(code); } catch { copied = false; }
+            if (copied) SoundService.Instance.PlayReady();
             if (sender is Button btn && btn.Tag?.ToString() != "__copying")
             {
                 var prevTag = btn.Tag;
                 var prevContent = btn.Content;
                 btn.Tag = "__copying";
-                btn.Content = new TextBlock { Text = "✔ СКОПИРОВАНО", Foreground = SuccessBrush, FontWeight = FontWeights.Bold, FontSize = 10 };
+                btn.Content = new TextBlock { Text = copied ? "✔ СКОПИРОВАНО" : "✖ НЕ СКОПИРОВАНО", Foreground = copied ? SuccessBrush : ErrorBrush, FontWeight = FontWeights.Bold, FontSize = 10 };
                 try { await Task.Delay(2000); } finally { btn.Content = prevContent; btn.Tag = prevTag; }
             }
         }
@@ -640,14 +641,15 @@ public partial class MainWindow
         var link = LauncherRefLinkText.Text;
         if (!string.IsNullOrWhiteSpace(link))
         {
-            try { Clipboard.SetText(link); } catch { }
-            SoundService.Instance.PlayReady();
+            bool copied = true;
+            try { Clipboard.SetText(link); } catch { copied = false; }
+            if (copied) SoundService.Instance.PlayReady();
             if (sender is Button btn && btn.Tag?.ToString() != "__copying")
             {
                 var prevTag = btn.Tag;
                 var prevContent = btn.Content;
                 btn.Tag = "__copying";
-                btn.Content = new TextBlock { Text = "✔ СКОПИРОВАНО", Foreground = SuccessBrush, FontWeight = FontWeights.Bold, FontSize = 10 };
+                btn.Content = new TextBlock { Text = copied ? "✔ СКОПИРОВАНО" : "✖ НЕ СКОПИРОВАНО", Foreground = copied ? SuccessBrush : ErrorBrush, FontWeight = FontWeights.Bold, FontSize = 10 };
                 try { await Task.Delay(2000); } finally { btn.Content = prevContent; btn.Tag = prevTag; }
             }
         }

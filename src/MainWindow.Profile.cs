@@ -537,7 +537,8 @@ namespace JalraVo
                     return;
                 }
 
-                try { Clipboard.SetText(response.Data.Code); } catch { }
+                bool copied = true;
+                try { Clipboard.SetText(response.Data.Code); } catch { copied = false; }
 
                 if (!string.IsNullOrWhiteSpace(response.Data.DeepLink))
                 {
@@ -549,9 +550,9 @@ namespace JalraVo
                 }
 
                 SettingsDsStatusText.Foreground = new SolidColorBrush(Color.FromRgb(245, 176, 65));
-                SettingsDsStatusText.Text = "Введите на Discord-сервере команду /link с кодом " + response.Data.Code + " (код скопирован в буфер, 15 мин.)";
+                SettingsDsStatusText.Text = "Введите на Discord-сервере команду /link с кодом " + response.Data.Code + (copied ? " (код скопирован в буфер, 15 мин.)" : " (15 мин.)");
                 SettingsStatusText.Foreground = SuccessBrush;
-                SettingsStatusText.Text = "Код " + response.Data.Code + " скопирован! Введите /link в Discord-сервере Vortex";
+                SettingsStatusText.Text = "Код " + response.Data.Code + (copied ? " скопирован!" : ":") + " Введите /link в Discord-сервере Vortex";
 
                 StartSocialLinkPolling("discord");
             }

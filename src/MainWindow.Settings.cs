@@ -97,13 +97,14 @@ public partial class MainWindow
                 return;
             }
 
-            try { Clipboard.SetText(response.Data.Code); } catch { }
+            bool copied = true;
+            try { Clipboard.SetText(response.Data.Code); } catch { copied = false; }
             OpenSafeHttpUrl(response.Data.DeepLink);
 
             SettingsTgStatusText.Foreground = new SolidColorBrush(Color.FromRgb(245, 176, 65));
-            SettingsTgStatusText.Text = $"Отправьте боту @{response.Data.BotUsername.TrimStart('@')} код {response.Data.Code} (код скопирован в буфер)";
+            SettingsTgStatusText.Text = $"Отправьте боту @{response.Data.BotUsername.TrimStart('@')} код {response.Data.Code}{(copied ? " (код скопирован в буфер)" : "")}";
             SettingsStatusText.Foreground = SuccessBrush;
-            SettingsStatusText.Text = "Код " + response.Data.Code + " скопирован! Отправьте его боту Vortex в Telegram";
+            SettingsStatusText.Text = "Код " + response.Data.Code + (copied ? " скопирован!" : ":") + " Отправьте его боту Vortex в Telegram";
 
             StartSocialLinkPolling("telegram");
         }
