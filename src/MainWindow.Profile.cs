@@ -311,7 +311,7 @@ namespace JalraVo
                 {
                     _rubBalance = wallet.Data.RubBalance;
                     _paymentSettings = wallet.Data.Payments;
-                    ShopRubBalanceText.Text = $"{_rubBalance:N0} ₽";
+                    AnimateCurrencyCounter(ShopRubBalanceText, _rubBalance, " ₽");
 
                     RechargeEmailBorder.Visibility = _paymentSettings?.SendReceipt ?? false ? Visibility.Visible : Visibility.Collapsed;
 
