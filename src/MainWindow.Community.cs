@@ -387,10 +387,11 @@ public partial class MainWindow
         AdminPinsStatusText.Text = isEdit ? "Сохранение изменений..." : "Создание пин-кода...";
         try
         {
-            long rub = 0; long.TryParse(AdminPinRubBox.Text.Trim(), out rub);
-            long cry = 0; long.TryParse(AdminPinCryBox.Text.Trim(), out cry);
-            long crown = 0; long.TryParse(AdminPinCrownBox.Text.Trim(), out crown);
-            long game = 0; long.TryParse(AdminPinGameBox.Text.Trim(), out game);
+            long rub = 0; bool amountsValid = long.TryParse(AdminPinRubBox.Text.Trim(), out rub);
+            long cry = 0; amountsValid &= long.TryParse(AdminPinCryBox.Text.Trim(), out cry);
+            long crown = 0; amountsValid &= long.TryParse(AdminPinCrownBox.Text.Trim(), out crown);
+            long game = 0; amountsValid &= long.TryParse(AdminPinGameBox.Text.Trim(), out game);
+            if (!amountsValid) { AdminPinsStatusText.Text = "Суммы валют должны быть целыми числами"; return; }
             int maxAct = 0; int.TryParse(AdminPinMaxActBox.Text.Trim(), out maxAct);
             int days = 0; int.TryParse(AdminPinItemDaysBox.Text.Trim(), out days);
             string itemsDesc = AdminPinItemBox.Text.Trim();
