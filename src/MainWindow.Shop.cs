@@ -199,9 +199,11 @@ public partial class MainWindow
         if (_token is null || _isClaimingDailyReward) return;
         _isClaimingDailyReward = true;
         ClaimDailyRewardButton.IsEnabled = false;
+        bool claimed = false;
         try
         {
             var response = await _api.ClaimDailyRewardAsync(_token, _hwid);
+            claimed = response.IsSuccess;
             if (response.IsSuccess)
             {
                 SoundService.Instance.PlayReady();
@@ -216,6 +218,7 @@ public partial class MainWindow
         finally
         {
             _isClaimingDailyReward = false;
+            if (!claimed) ClaimDailyRewardButton.IsEnabled = true;
         }
     }
 
