@@ -73,6 +73,11 @@ internal sealed partial class ArmoryCatalogService
             _cache[armoryId] = info;
             return info;
         }
+        catch (OperationCanceledException)
+        {
+            // Тайм-аут или отмена не окончательны: запасной вариант не кэшируем, следующий запрос попробует снова.
+            return fallback;
+        }
         catch
         {
             _cache.TryAdd(armoryId, fallback);
